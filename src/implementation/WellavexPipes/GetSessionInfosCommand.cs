@@ -1,0 +1,41 @@
+using System.Text;
+
+using com.sap.nw.nwbc.wellavex_com.implementation;
+
+
+namespace com.sap.nw.nwbc.wellavex_com.implementation.WellavexPipes
+{
+  /// <summary>
+  /// Requests information about the session with the given id; it has no version requirement.
+  /// </summary>
+  internal class GetSessionInfosCommand : Command
+  {
+    public GetSessionInfosCommand(string sessionId)
+    {
+      string commandText = "";
+
+      commandText += g_XMLHeader;
+      commandText += " <WELLAVEX:Command name=\"GetSessionInfos\" xmlns:WELLAVEX=\"http://www.w3.org/2001/XMLSchema\">\n";
+
+      commandText += "\t <WELLAVEX:params>\n";
+
+      commandText += "\t   <WELLAVEX:param name=\"id\">";
+      // The id is XML-encoded so that special characters in it cannot break the command markup.
+      commandText += Utils.EncodingTools.EncodeForXml(sessionId);
+      commandText += "</WELLAVEX:param>\n";
+
+
+      commandText += "\t </WELLAVEX:params>\n";
+      commandText += " </WELLAVEX:Command>\n";
+
+      byte[] cmdData = Encoding.Unicode.GetBytes(commandText);
+
+      Write(cmdData, 0, cmdData.Length);
+    }
+
+    public sealed override void Write(byte[] buffer, int offset, int count)
+    {
+      base.Write(buffer, offset, count);
+    }
+  }
+}
