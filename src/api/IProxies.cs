@@ -6,13 +6,8 @@ using System.Security.Authentication;
 using System.Windows.Forms;
 using com.sap.nw.nwbc.model.runtime;
 using com.sap.nw.nwbc.wellavex_com.implementation;
-using com.sap.nw.nwbc.wellavex_com.implementation.relaxation;
-using com.sap.nw.nwbc.script;
 using com.sap.nw.nwbc.settings;
-using com.sap.nw.nwbc.util.hotkey;
-using com.sap.nw.nwbc.util.navigation;
 using com.sap.nw.nwbc.util.trace;
-using com.sap.nw.nwbc.util.webservice;
 using com.sap.nw.nwbc.util.win32;
 
 namespace com.sap.nw.nwbc.wellavex_com.api

@@ -3,14 +3,12 @@ using System.Collections;
 using System.Windows.Forms;
 using System.Diagnostics;
 
-using HRESULT = com.sap.nw.nwbc.util.HRESULT;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.win32;
 using com.sap.nw.nwbc.util.trace;
 using com.sap.nw.nwbc.util.trace.ambit;
 using com.sap.nw.nwbc.wellavex_com.implementation;
 using System.Collections.Concurrent;
-using com.sap.nw.nwbc.util.events;
 using com.sap.nw.nwbc.settings;
 using com.sap.nw.nwbc.model.runtime;
 using com.sap.nw.nwbc.util.exctractor;

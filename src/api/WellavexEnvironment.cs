@@ -11,6 +11,7 @@ namespace com.sap.nw.nwbc.wellavex_com.api
     using com.sap.nw.nwbc.wellavex_com.implementation;
     using com.sap.nw.nwbc.util;
     using com.sap.nw.nwbc.util.config;
+    using com.sap.nw.nwbc.util.exctractor;
     using com.sap.nw.nwbc.util.trace;
     using com.sap.nw.nwbc.util.trace.ambit;
 
@@ -581,6 +582,28 @@ namespace com.sap.nw.nwbc.wellavex_com.api
             public string Language;
             public string LocalLandscapeFile = null;
             public string GlobalLandscapeFile = null;
+        }
+
+        /// <summary>
+        /// Product versions of the GUI program, as its UpAndRunning event reports them.
+        /// </summary>
+        public enum WellavexProductVersion
+        {
+            SAPGUIPROD_720 = 720,
+            SAPGUIPROD_7100_BRANDING_IMAGE = 760,
+            SAPGUIPROD_810 = 810
+        }
+
+        /// <summary>
+        /// Pipe protocol versions from which a feature is understood.
+        /// </summary>
+        public enum WellavexProtocolVersion
+        {
+            // a guess: no other command gates the caption by a protocol version
+            SgvShowCaption = 16,
+            BrandingImageSupport = 24,
+            Xapp_State = 30,
+            CustomTheme = 30
         }
 
         public enum ShortcutCommandType

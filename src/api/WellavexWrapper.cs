@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using com.sap.nw.nwbc.model.runtime;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
-using com.sap.nw.nwbc.util.hotkey;
 using com.sap.nw.nwbc.settings;
 using System.Drawing;
 using com.sap.nw.nwbc.util.win32;
@@ -138,7 +137,7 @@ namespace com.sap.nw.nwbc.wellavex_com.api
         {
             // Returns before any native call unless verbose tracing is on, because this runs for
             // every child on every resize.
-            if (LogInfrastructure.TraceLevel < TraceLevel.Verb) return;
+            if (LogInfrastructure.TraceLevel < TraceLevels.Verbose) return;
 
             Log.Verbose(title);
             if (hwndChild != IntPtr.Zero)

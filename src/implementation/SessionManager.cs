@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Windows.Forms;
 using com.sap.nw.nwbc.model.runtime;
-using com.sap.nw.nwbc.model.runtime.acc;
 using com.sap.nw.nwbc.wellavex_com.api;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;

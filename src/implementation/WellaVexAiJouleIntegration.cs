@@ -1,11 +1,6 @@
 using System.Windows.Forms;
-using com.sap.conn.rfc.api;
-using com.sap.nw.nwbc.model;
 using com.sap.nw.nwbc.model.runtime;
-using com.sap.nw.nwbc.model.runtime.impl;
-using com.sap.nw.nwbc.model.runtime.rfc;
 using com.sap.nw.nwbc.wellavex_com.api;
-using com.sap.nw.nwbc.wellavex_com.utils;
 using com.sap.nw.nwbc.util;
 
 namespace com.sap.nw.nwbc.wellavex_com.implementation

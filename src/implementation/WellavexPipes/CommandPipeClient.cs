@@ -1,7 +1,6 @@
 using com.sap.nw.nwbc.wellavex_com.implementation.NamedPipes;
 using com.sap.nw.nwbc.wellavex_com.implementation.Utils;
 using com.sap.nw.nwbc.wellavex_com.api;
-using com.sap.nw.nwbc.wellavex_com.api.ExtensionMethods;
 using com.sap.nw.nwbc.settings;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;

@@ -139,7 +139,7 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation.WellavexPipes
         // and needs to be provided in the form:
         //          (STRD_BATCH)SAPLSTRD_BATCH
         if (protInfo.PipeProductVersion >= 810
-            && parameters.CommandType != WellavexEnvironment.ShortcutCommandType.StartTransaction)
+            && parameters.CommandType != WellavexEnvironment.ShortcutCommandType.Default)
         {
           // Command types other than Report and SystemCommand produce no transaction param at all
           // on product version 810 or later.

@@ -5,7 +5,6 @@ using com.sap.nw.nwbc.wellavex_com.implementation.NamedPipes;
 using com.sap.nw.nwbc.wellavex_com.api;
 using com.sap.nw.nwbc.util;
 using System.Windows.Forms;
-using com.sap.nw.nwbc.wellavex_com.api.ExtensionMethods;
 using com.sap.nw.nwbc.util.trace;
 using com.sap.nw.nwbc.settings;
 
