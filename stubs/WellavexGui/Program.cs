@@ -1,0 +1,452 @@
+// Stand-in for the external GUI program, for machines that do not have it. It speaks the pipe
+// protocol as the component writes and reads it: it connects to the component's event pipe,
+// serves its own command pipe, answers every command with hr and raises the events that follow
+// from the commands it got. Each session is an X11 window, a child of the parent window handle it
+// was sent. "-install" registers its folder as the GUI program's installation on this machine.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Pipes;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using Microsoft.Win32;
+
+namespace WellavexGui
+{
+    internal class Session
+    {
+        public string Id;
+        public IntPtr Window;
+        public string SystemId, Host, Client, User, Language;
+        public int Mode;
+        public string Transaction = "S000";
+        public bool Busy;
+        public bool DebuggerOkCode;
+        public readonly List<string> Hotkeys = new List<string>();
+
+        public string Program => Transaction == "S000" ? "SAPMSYST" : "SAPM" + Transaction;
+        public int ScreenNo => Transaction == "S000" ? 40 : 100;
+        public string Title => Transaction == "S000" ? "Start menu" : "Transaction " + Transaction;
+    }
+
+    internal static class Program
+    {
+        private const string Xmlns = "http://www.w3.org/2001/XMLSchema";
+        private const string InstallationKey = "SOFTWARE\\Wellavex";
+        private const string VersionFile = "sapfront.dll";
+        private const int AutoLogoutTime = 3600;
+
+        private static NamedPipeClientStream _events;
+        private static readonly BlockingCollection<Action> Pending = new BlockingCollection<Action>();
+        private static readonly List<Session> Sessions = new List<Session>();
+        private static readonly List<Session> BackendSessions = new List<Session>();
+        private static IntPtr _display;
+        private static readonly X11.ErrorHandler IgnoreErrors = (d, e) => 0;
+        private static bool _ending;
+
+        /// <summary>
+        /// The events a command raises, held back until its answer is written.
+        /// </summary>
+        [ThreadStatic] private static List<Action> _raisedByCommand;
+
+        private static int Main(string[] args)
+        {
+            if (args.Length == 1 && args[0] == "-install")
+            {
+                return Install();
+            }
+
+            string pipe = null, token = null;
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "-pipe") pipe = args[++i];
+                else if (args[i] == "-token") token = args[++i];
+                else pipe = args[i];
+            }
+
+            X11.XInitThreads();
+            _display = X11.XOpenDisplay(IntPtr.Zero);
+            X11.XSetErrorHandler(IgnoreErrors);
+
+            _events = new NamedPipeClientStream(".", pipe, PipeDirection.InOut);
+            _events.Connect(30000);
+            string commandPipe = "command_" + Guid.NewGuid().ToString("N");
+            var server = new NamedPipeServerStream(commandPipe, PipeDirection.InOut, 1, PipeTransmissionMode.Byte);
+            new Thread(() => ServeCommands(server)) { IsBackground = true }.Start();
+
+            Raise("UpAndRunning", null, P("CommandPipe", commandPipe), P("version", "31"), P("productVersion", "810"),
+                P("token", token), P("isMultiMonitorDpiAware", "0"));
+
+            // Events go out one at a time from this thread, each waiting for its answer, so that
+            // commands are answered meanwhile.
+            try
+            {
+                foreach (var send in Pending.GetConsumingEnumerable())
+                {
+                    send();
+                }
+            }
+            catch (IOException)
+            {
+            }
+            return 0;
+        }
+
+        private static int Install()
+        {
+            string exe = Assembly.GetExecutingAssembly().Location;
+            string dir = Path.GetDirectoryName(exe);
+            File.Copy(exe, Path.Combine(dir, VersionFile), true);
+            using (var key = Registry.LocalMachine.CreateSubKey(InstallationKey))
+            {
+                key.SetValue("InstallDir", dir);
+            }
+            Console.WriteLine("Registered " + dir);
+            return 0;
+        }
+
+        private static KeyValuePair<string, string> P(string name, object value)
+        {
+            return new KeyValuePair<string, string>(name, Convert.ToString(value));
+        }
+
+        // ---- documents
+
+        private static string Document(string root, string name, IEnumerable<KeyValuePair<string, string>> parameters)
+        {
+            var text = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-16\" ?>\n");
+            text.Append(" <WELLAVEX:").Append(root).Append(" name=\"").Append(name).Append("\" xmlns:WELLAVEX=\"").Append(Xmlns).Append("\">\n");
+            text.Append("\t <WELLAVEX:params>\n");
+            foreach (var p in parameters)
+            {
+                text.Append("\t   <WELLAVEX:param name=\"").Append(p.Key).Append("\">").Append(SecurityElement.Escape(p.Value ?? "")).Append("</WELLAVEX:param>\n");
+            }
+            text.Append("\t </WELLAVEX:params>\n </WELLAVEX:").Append(root).Append(">\n");
+            return text.ToString();
+        }
+
+        private static void Write(Stream stream, string document)
+        {
+            byte[] bytes = Encoding.Unicode.GetBytes(document);
+            stream.Write(bytes, 0, bytes.Length);
+            stream.Flush();
+        }
+
+        /// <summary>
+        /// One document, up to the closing tag of its root; null when the pipe was closed.
+        /// </summary>
+        private static string Read(Stream stream, string root)
+        {
+            var buffer = new MemoryStream();
+            var chunk = new byte[8192];
+            string end = "</WELLAVEX:" + root + ">";
+            while (true)
+            {
+                int count = stream.Read(chunk, 0, chunk.Length);
+                if (count <= 0)
+                {
+                    return null;
+                }
+                buffer.Write(chunk, 0, count);
+                string text = Encoding.Unicode.GetString(buffer.GetBuffer(), 0, (int)buffer.Length & ~1);
+                if (text.Contains(end))
+                {
+                    return text;
+                }
+            }
+        }
+
+        private static string Name(string document, out Dictionary<string, string> parameters)
+        {
+            var xml = new XmlDocument();
+            xml.LoadXml(document);
+            parameters = new Dictionary<string, string>();
+            foreach (XmlElement param in xml.GetElementsByTagName("param", Xmlns))
+            {
+                parameters[param.GetAttribute("name")] = param.InnerText;
+            }
+            return xml.DocumentElement.GetAttribute("name");
+        }
+
+        // ---- events
+
+        /// <summary>
+        /// Queues an event; <paramref name="answered"/> gets the params of the component's answer.
+        /// </summary>
+        private static void Raise(string name, Action<Dictionary<string, string>> answered, params KeyValuePair<string, string>[] parameters)
+        {
+            Action send = () =>
+            {
+                Write(_events, Document("Event", name, parameters));
+                string answer = Read(_events, "EventResult");
+                if (answer == null)
+                {
+                    throw new IOException("event pipe closed");
+                }
+                Name(answer, out var answerParams);
+                answered?.Invoke(answerParams);
+            };
+            if (_raisedByCommand != null)
+            {
+                _raisedByCommand.Add(send);
+            }
+            else if (!Pending.IsAddingCompleted)
+            {
+                Pending.Add(send);
+            }
+        }
+
+        private static void RaiseFor(Session s, string name, params KeyValuePair<string, string>[] parameters)
+        {
+            Raise(name, null, new[] { P("ID", s.Id) }.Concat(parameters).ToArray());
+        }
+
+        /// <summary>
+        /// A request of a session: it starts, leads to <paramref name="transaction"/> and ends.
+        /// </summary>
+        private static void Request(Session s, string transaction, bool holdOpen = false)
+        {
+            s.Busy = true;
+            s.Transaction = transaction;
+            RaiseFor(s, "RequestStarted");
+            if (!holdOpen)
+            {
+                EndRequest(s);
+            }
+        }
+
+        private static void EndRequest(Session s)
+        {
+            s.Busy = false;
+            RaiseFor(s, "RequestEnded", P("transaction", s.Transaction), P("title", s.Title), P("program", s.Program),
+                P("screenNo", s.ScreenNo), P("systemID", s.SystemId), P("host", s.Host), P("client", s.Client), P("user", s.User),
+                P("language", s.Language), P("mode", s.Mode), P("isModal", "0"), P("hwndModal", "0"), P("isLoginScreen", "0"),
+                P("titlePrefix", s.SystemId + "(" + s.Mode + ")/" + s.Client), P("systemPopupIsActive", "0"), P("AutoLogoutTime", AutoLogoutTime));
+        }
+
+        /// <summary>
+        /// Opens a session's window in <paramref name="parent"/> (top level for 0) and announces
+        /// it; the component's answer gives its ID, and the start screen follows.
+        /// </summary>
+        private static Session Open(IntPtr parent, string systemId, string host, string client, string user, string language, string transaction)
+        {
+            var s = new Session { SystemId = systemId, Host = host, Client = client, User = user, Language = language };
+            lock (Sessions)
+            {
+                s.Mode = Sessions.Count(o => o.SystemId == systemId && o.Client == client && o.User == user) + 1;
+                Sessions.Add(s);
+            }
+            s.Window = CreateWindow(parent);
+            Raise("SessionCreated", answer =>
+            {
+                answer.TryGetValue("ID", out s.Id);
+                Request(s, "S000");
+                if (!string.IsNullOrEmpty(transaction) && transaction != "S000")
+                {
+                    Request(s, transaction);
+                }
+            }, P("hwndMainFrame", s.Window), P("hr", 0));
+            return s;
+        }
+
+        // ---- commands
+
+        private static void ServeCommands(NamedPipeServerStream server)
+        {
+            try
+            {
+                server.WaitForConnection();
+                string document;
+                while ((document = Read(server, "Command")) != null)
+                {
+                    string name = Name(document, out var p);
+                    var answer = new List<KeyValuePair<string, string>> { P("hr", 0) };
+                    _raisedByCommand = new List<Action>();
+                    Action after = Handle(name, p, answer);
+                    Write(server, Document("Command", name, answer));
+                    foreach (var send in _raisedByCommand.Where(_ => !Pending.IsAddingCompleted))
+                    {
+                        Pending.Add(send);
+                    }
+                    _raisedByCommand = null;
+                    if (_ending)
+                    {
+                        Pending.CompleteAdding();
+                    }
+                    if (after != null)
+                    {
+                        after();
+                        return;
+                    }
+                }
+            }
+            catch (IOException)
+            {
+            }
+            finally
+            {
+                Pending.CompleteAdding();
+            }
+        }
+
+        private static Session Find(Dictionary<string, string> p, string name = "id")
+        {
+            p.TryGetValue(name, out string id);
+            lock (Sessions)
+            {
+                return Sessions.FirstOrDefault(s => s.Id != null && s.Id == id);
+            }
+        }
+
+        private static string Get(Dictionary<string, string> p, string name)
+        {
+            return p.TryGetValue(name, out string value) ? value : null;
+        }
+
+        private static IntPtr Handle(Dictionary<string, string> p, string name)
+        {
+            return long.TryParse(Get(p, name), out long handle) ? new IntPtr(handle) : IntPtr.Zero;
+        }
+
+        /// <summary>
+        /// Acts on one command and fills its answer; returns what to do after a last answer.
+        /// </summary>
+        private static Action Handle(string name, Dictionary<string, string> p, List<KeyValuePair<string, string>> answer)
+        {
+            Session s = Find(p);
+            switch (name)
+            {
+                case "CreateSession":
+                    Open(Handle(p, "parentalHWND"), Get(p, "systemID"), Get(p, "host"), Get(p, "client"), Get(p, "user"),
+                        Get(p, "language"), Get(p, "transaction"));
+                    break;
+                case "StartTransaction":
+                    if (s != null) Request(s, Get(p, "transaction"));
+                    break;
+                case "StartOKCode":
+                    if (s != null) OkCode(s, Get(p, "okcode"));
+                    break;
+                case "SendFKey":
+                    if (s != null) Keys(s, p);
+                    break;
+                case "StopTransaction":
+                    if (s != null)
+                    {
+                        s.Transaction = "S000";
+                        EndRequest(s);
+                    }
+                    break;
+                case "DestroySession":
+                    if (s != null)
+                    {
+                        lock (Sessions) Sessions.Remove(s);
+                        X11.XDestroyWindow(_display, s.Window);
+                        X11.XFlush(_display);
+                        RaiseFor(s, "SessionDestroyed", P("hr", 0));
+                    }
+                    break;
+                case "GetSessionInfos":
+                    if (s != null)
+                    {
+                        answer.AddRange(new[] { P("transaction", s.Transaction), P("title", s.Title), P("status", s.Busy ? "busy" : "idle"),
+                            P("client", s.Client), P("systemMessage", ""), P("language", s.Language), P("systemID", s.SystemId),
+                            P("modeNumber", s.Mode), P("user", s.User) });
+                    }
+                    break;
+                case "Shutdown":
+                    return () =>
+                    {
+                        lock (Sessions) foreach (var o in Sessions) X11.XDestroyWindow(_display, o.Window);
+                        X11.XFlush(_display);
+                    };
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// "/n" with a transaction starts it, "/h" switches the debugger on for the next request,
+        /// "/nex" ends the program; any other code is handled on the current screen.
+        /// </summary>
+        private static void OkCode(Session s, string okcode)
+        {
+            string code = (okcode ?? "").Trim();
+            if (code.Equals("/nex", StringComparison.OrdinalIgnoreCase))
+            {
+                Raise("Shutdown", null, P("comment", "Logged off with " + code));
+                _ending = true;
+                return;
+            }
+            if (code.Equals("/h", StringComparison.OrdinalIgnoreCase))
+            {
+                s.DebuggerOkCode = true;
+                RaiseFor(s, "UpdateSessionMessage", P("id", s.Id), P("Message", "Debugging switched on"), P("MessageType", 5),
+                    P("MessageId", "SY"), P("MessageNumber", "001"), P("MessageAsPopup", "0"));
+                return;
+            }
+            RaiseFor(s, "UserIsActive", P("AutoLogoutTimeRemaining", AutoLogoutTime), P("AutoLogoutTimeServer", AutoLogoutTime), P("AutoLogoutTimeExteded", "1"));
+            Request(s, code.StartsWith("/n", StringComparison.OrdinalIgnoreCase) && code.Length > 2 ? code.Substring(2).ToUpperInvariant() : s.Transaction);
+        }
+
+        /// <summary>
+        /// Back keys (F3, F12, Shift+F3) leave the transaction for the start screen.
+        /// </summary>
+        private static void Keys(Session s, Dictionary<string, string> p)
+        {
+            int.TryParse(Get(p, "noOfKeys"), out int count);
+            string transaction = s.Transaction;
+            for (int i = 0; i < count; i++)
+            {
+                string key = Get(p, "keyCode#" + i);
+                RaiseFor(s, "FKeySent", P("keyCode", key));
+                if (key == "3" || key == "12" || key == "15")
+                {
+                    transaction = "S000";
+                }
+            }
+            Request(s, transaction);
+        }
+
+        // ---- windows
+
+        private static IntPtr CreateWindow(IntPtr parent)
+        {
+            IntPtr root = X11.XDefaultRootWindow(_display);
+            if (parent == IntPtr.Zero || X11.XGetGeometry(_display, parent, out _, out _, out _, out uint width, out uint height, out _, out _) == 0)
+            {
+                parent = root;
+                width = 800;
+                height = 600;
+            }
+            IntPtr window = X11.XCreateSimpleWindow(_display, parent, 0, 0, Math.Max(width, 1), Math.Max(height, 1), 0, UIntPtr.Zero, new UIntPtr(0xf0f0f0));
+            X11.XMapWindow(_display, window);
+            X11.XSync(_display, false);
+            return window;
+        }
+    }
+
+    internal static class X11
+    {
+        private const string Lib = "libX11.so.6";
+
+        public delegate int ErrorHandler(IntPtr display, IntPtr error);
+
+        [DllImport(Lib)] public static extern int XInitThreads();
+        [DllImport(Lib)] public static extern IntPtr XOpenDisplay(IntPtr name);
+        [DllImport(Lib)] public static extern IntPtr XSetErrorHandler(ErrorHandler handler);
+        [DllImport(Lib)] public static extern IntPtr XDefaultRootWindow(IntPtr display);
+        [DllImport(Lib)] public static extern IntPtr XCreateSimpleWindow(IntPtr display, IntPtr parent, int x, int y, uint width, uint height, uint border, UIntPtr borderPixel, UIntPtr background);
+        [DllImport(Lib)] public static extern int XMapWindow(IntPtr display, IntPtr window);
+        [DllImport(Lib)] public static extern int XUnmapWindow(IntPtr display, IntPtr window);
+        [DllImport(Lib)] public static extern int XReparentWindow(IntPtr display, IntPtr window, IntPtr parent, int x, int y);
+        [DllImport(Lib)] public static extern int XDestroyWindow(IntPtr display, IntPtr window);
+        [DllImport(Lib)] public static extern int XGetGeometry(IntPtr display, IntPtr drawable, out IntPtr root, out int x, out int y, out uint width, out uint height, out uint border, out uint depth);
+        [DllImport(Lib)] public static extern int XFlush(IntPtr display);
+        [DllImport(Lib)] public static extern int XSync(IntPtr display, bool discard);
+    }
+}

@@ -1,0 +1,172 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using com.sap.nw.nwbc.settings;
+using com.sap.nw.nwbc.util;
+using com.sap.nw.nwbc.wellavex_com.api;
+using com.sap.nw.nwbc.wellavex_com.implementation;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace WellavexCom.Tests
+{
+    /// <summary>
+    /// The shell's part: its form and the three interfaces the component calls back, recording
+    /// what arrives.
+    /// </summary>
+    internal sealed class Shell : IWellavexSessionService, IPipeListener, IWellaVexLogonDialogListener, IDisposable
+    {
+        public static string StandIn => Path.Combine(WellaVexUtil.WellaVexDir, "WellavexGui.exe");
+
+        public readonly Form Form = new Form { Width = 640, Height = 480 };
+        public readonly ConcurrentQueue<string> Calls = new ConcurrentQueue<string>();
+        public readonly ConcurrentQueue<IWellavexEvent> DialogEvents = new ConcurrentQueue<IWellavexEvent>();
+        public Func<IntPtr, WellavexSession> NewSession = hwnd => null;
+        public int ProtocolVersion, ProductVersion;
+
+        static Shell()
+        {
+            // no message loop runs here: awaits go on in the pool instead of waiting for one
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+        }
+
+        public Shell()
+        {
+            WellavexEnvironment.CurrentAccSettings = () => new AccSettings { Theme = "corbu", FontSize = 100 };
+            WellavexEnvironment.CurrentWellavexAppearance = () => new WellavexEnvironment.WellavexAppearance();
+            Form.Show();
+        }
+
+        /// <summary>
+        /// Creates the environment with the stand-in GUI program and starts it.
+        /// </summary>
+        public static async Task<Shell> Start(string exe = null)
+        {
+            var shell = new Shell();
+            WellavexEnvironment.Create(exe ?? StandIn, WellavexUrl.Theme.Corbu, 100, shell, shell, shell, true);
+            await WellavexEnvironment.InitPipes();
+            return shell;
+        }
+
+        public static void WaitFor(Func<bool> condition, string what)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(watch.ElapsedMilliseconds < 20000, "Timed out waiting for " + what);
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+
+        public WellaVexSessionParameters Parameters(string url, Control parent)
+        {
+            return new WellaVexSessionParameters
+            {
+                Url = new WellavexUrl(url),
+                User = "JDOE",
+                ParentWindow = parent,
+                AccSettings = WellavexEnvironment.CurrentAccSettings(),
+                WellavexAppearance = WellavexEnvironment.CurrentWellavexAppearance(),
+                ReuseGuiConnection = true
+            };
+        }
+
+        public WellavexSession GetNewSession(IntPtr hWndMainFrame) { Calls.Enqueue("GetNewSession"); return NewSession(hWndMainFrame); }
+        public WellavexSession GetNewWaitingSession() { Calls.Enqueue("GetNewWaitingSession"); return new RecordingSession(null); }
+
+        public WellavexWrapper CreateWrapper(Control parent)
+        {
+            var wrapper = new WellavexWrapper(parent.ClientSize);
+            parent.Controls.Add(wrapper);
+            wrapper.CreateControl();
+            Calls.Enqueue("CreateWrapper");
+            return wrapper;
+        }
+
+        public void DisposeWrapper(WellavexWrapper wrapper) { Calls.Enqueue("DisposeWrapper"); wrapper.Dispose(); }
+        public void HideWrapper(WellavexWrapper wrapper, IntPtr wrapperHandle) { Calls.Enqueue("HideWrapper"); }
+
+        public void OnPipesShutdown(string comment) { Calls.Enqueue("OnPipesShutdown " + comment); }
+        public void OnPipeUpAndRunning(int protocolVersion, int productVersion)
+        {
+            ProtocolVersion = protocolVersion;
+            ProductVersion = productVersion;
+            Calls.Enqueue("OnPipeUpAndRunning");
+        }
+
+        public Task OnConnectionEntryCreated(IWellavexEvent msg) { DialogEvents.Enqueue(msg); return Task.CompletedTask; }
+        public Task OnConnectionEntryModified(IWellavexEvent msg) { DialogEvents.Enqueue(msg); return Task.CompletedTask; }
+        public Task OnShortcutEntryCreated(IWellavexEvent msg) { DialogEvents.Enqueue(msg); return Task.CompletedTask; }
+        public Task OnShortcutEntryModified(IWellavexEvent msg) { DialogEvents.Enqueue(msg); return Task.CompletedTask; }
+
+        public void Dispose()
+        {
+            var process = WellavexEnvironment.WellavexProcess;
+            WellavexEnvironment.INSTANCE?.DoShutdown("test done");
+            if (process != null && !process.WaitForExit(10000))
+            {
+                process.Kill();
+            }
+            Form.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// A session as the shell subclasses it, recording the events that reach it.
+    /// </summary>
+    internal class RecordingSession : WellavexSession
+    {
+        public readonly ConcurrentQueue<string> Events = new ConcurrentQueue<string>();
+        public IntPtr MainFrame;
+
+        public RecordingSession(string id) : base(id, WellavexEnvironment.CurrentAccSettings())
+        {
+        }
+
+        public override void OnEventSessionCreated(string sessionId, IWellavexEvent msg, IntPtr hWndMainFrame)
+        {
+            MainFrame = hWndMainFrame;
+            base.OnEventSessionCreated(sessionId, msg, hWndMainFrame);
+            Events.Enqueue("SessionCreated " + sessionId);
+        }
+
+        public override void OnEventSessionCreatedFailed(string sessionId, IWellavexEvent msg, IntPtr hWndMainFrame, HRESULT.T hr)
+        {
+            base.OnEventSessionCreatedFailed(sessionId, msg, hWndMainFrame, hr);
+            Events.Enqueue("SessionCreatedFailed " + (int)hr);
+        }
+
+        public override void OnEventRequestEnded(string sessionId, IWellavexEvent msg)
+        {
+            base.OnEventRequestEnded(sessionId, msg);
+            Events.Enqueue("RequestEnded " + CurrentTransaction);
+        }
+
+        public override void OnEventRequestStarted(string sessionId, IWellavexEvent msg)
+        {
+            base.OnEventRequestStarted(sessionId, msg);
+            Events.Enqueue("RequestStarted");
+        }
+
+        public override void OnEventSessionDestroyed(string sessionId, HRESULT.T hr)
+        {
+            base.OnEventSessionDestroyed(sessionId, hr);
+            Events.Enqueue("SessionDestroyed");
+        }
+
+        public override void OnShutdown(string sessionId, string reason)
+        {
+            base.OnShutdown(sessionId, reason);
+            Events.Enqueue("Shutdown " + reason);
+        }
+
+        public bool Has(string entry) => Events.Contains(entry);
+    }
+}
