@@ -266,6 +266,7 @@ namespace WellavexGui
                 while ((document = Read(server, "Command")) != null)
                 {
                     string name = Name(document, out var p);
+                    Console.WriteLine(name);
                     var answer = new List<KeyValuePair<string, string>> { P("hr", 0) };
                     _raisedByCommand = new List<Action>();
                     Action after = Handle(name, p, answer);
@@ -322,6 +323,10 @@ namespace WellavexGui
             Session s = Find(p);
             switch (name)
             {
+                case "CreateSession" when string.IsNullOrEmpty(Get(p, "host")):
+                    // no server to connect to
+                    Raise("SessionCreated", null, P("hwndMainFrame", 0), P("hr", unchecked((int)0x80004005)));
+                    break;
                 case "CreateSession":
                     Open(Handle(p, "parentalHWND"), Get(p, "systemID"), Get(p, "host"), Get(p, "client"), Get(p, "user"),
                         Get(p, "language"), Get(p, "transaction"));

@@ -108,5 +108,18 @@ namespace WellavexCom.Tests
                 Assert.Single(shell.Calls, c => c.StartsWith("OnPipesShutdown"));
             }
         }
+
+        [Fact]
+        public async Task ASessionWhoseConnectionFailsIsReportedAsFailed()
+        {
+            using (var shell = await Shell.Start())
+            {
+                var session = new RecordingSession("ABC:5");
+                await WellavexEnvironment.CreateSession(shell.Parameters("wellavex://:3200/ABC/VA01", null), session, null);
+
+                Shell.WaitFor(() => session.Has("SessionCreatedFailed -2147467259"), "the failed session");
+                Assert.Equal(WellavexSession.StateT.SessionCreationFailed, session.State);
+            }
+        }
     }
 }

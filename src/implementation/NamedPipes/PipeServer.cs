@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.IO.Pipes;
 using System.Threading;
 using com.sap.nw.nwbc.util.trace;
@@ -76,7 +75,7 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation.NamedPipes
                     OnMessageReceived(msg);
                 }
             }
-            catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is AggregateException || e is InvalidOperationException)
+            catch (Exception e)
             {
                 if (!_closing.IsCancellationRequested)
                 {
