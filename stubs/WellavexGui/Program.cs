@@ -2,7 +2,10 @@
 // protocol as the component writes and reads it: it connects to the component's event pipe,
 // serves its own command pipe, answers every command with hr and raises the events that follow
 // from the commands it got. Each session is an X11 window, a child of the parent window handle it
-// was sent. "-install" registers its folder as the GUI program's installation on this machine.
+// was sent. Transactions and OK codes stand for what a user does in its windows: transaction
+// POPUP opens a modal popup over the current screen (F12 closes it), WAIT keeps its request running until
+// StopTransaction, "/h" switches the debugger on, "/tabout" leaves its last field, "/nex" ends
+// the program. "-install" registers its folder as the GUI program's installation on this machine.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -22,7 +25,7 @@ namespace WellavexGui
     internal class Session
     {
         public string Id;
-        public IntPtr Window;
+        public IntPtr Window, Popup;
         public string SystemId, Host, Client, User, Language;
         public int Mode;
         public string Transaction = "S000";
@@ -210,12 +213,20 @@ namespace WellavexGui
         /// <summary>
         /// A request of a session: it starts, leads to <paramref name="transaction"/> and ends.
         /// </summary>
-        private static void Request(Session s, string transaction, bool holdOpen = false)
+        private static void Request(Session s, string transaction)
         {
             s.Busy = true;
-            s.Transaction = transaction;
             RaiseFor(s, "RequestStarted");
-            if (!holdOpen)
+            if (transaction != "POPUP")
+            {
+                s.Transaction = transaction;
+            }
+            else if (s.Popup == IntPtr.Zero)
+            {
+                // over the current screen
+                s.Popup = CreateWindow(s.Window);
+            }
+            if (transaction != "WAIT")
             {
                 EndRequest(s);
             }
@@ -226,7 +237,7 @@ namespace WellavexGui
             s.Busy = false;
             RaiseFor(s, "RequestEnded", P("transaction", s.Transaction), P("title", s.Title), P("program", s.Program),
                 P("screenNo", s.ScreenNo), P("systemID", s.SystemId), P("host", s.Host), P("client", s.Client), P("user", s.User),
-                P("language", s.Language), P("mode", s.Mode), P("isModal", "0"), P("hwndModal", "0"), P("isLoginScreen", "0"),
+                P("language", s.Language), P("mode", s.Mode), P("isModal", s.Popup != IntPtr.Zero ? "1" : "0"), P("hwndModal", s.Popup), P("isLoginScreen", "0"),
                 P("titlePrefix", s.SystemId + "(" + s.Mode + ")/" + s.Client), P("systemPopupIsActive", "0"), P("AutoLogoutTime", AutoLogoutTime));
         }
 
@@ -387,6 +398,11 @@ namespace WellavexGui
                 _ending = true;
                 return;
             }
+            if (code.Equals("/tabout", StringComparison.OrdinalIgnoreCase))
+            {
+                RaiseFor(s, "TabOut", P("forward", "1"));
+                return;
+            }
             if (code.Equals("/h", StringComparison.OrdinalIgnoreCase))
             {
                 s.DebuggerOkCode = true;
@@ -399,7 +415,8 @@ namespace WellavexGui
         }
 
         /// <summary>
-        /// Back keys (F3, F12, Shift+F3) leave the transaction for the start screen.
+        /// F12 closes a popup; otherwise the back keys (F3, F12, Shift+F3) leave the transaction
+        /// for the start screen.
         /// </summary>
         private static void Keys(Session s, Dictionary<string, string> p)
         {
@@ -409,7 +426,15 @@ namespace WellavexGui
             {
                 string key = Get(p, "keyCode#" + i);
                 RaiseFor(s, "FKeySent", P("keyCode", key));
-                if (key == "3" || key == "12" || key == "15")
+                if (key == "12" && s.Popup != IntPtr.Zero)
+                {
+                    X11.XDestroyWindow(_display, s.Popup);
+                    X11.XFlush(_display);
+                    s.Popup = IntPtr.Zero;
+                    RaiseFor(s, "ModalDeActivated", P("hwndModal", 0));
+                    RaiseFor(s, "SetForegroundWindow", P("hwnd", s.Window));
+                }
+                else if (key == "3" || key == "12" || key == "15")
                 {
                     transaction = "S000";
                 }

@@ -28,6 +28,7 @@ namespace WellavexCom.Tests
         public readonly ConcurrentQueue<string> Calls = new ConcurrentQueue<string>();
         public readonly ConcurrentQueue<IWellavexEvent> DialogEvents = new ConcurrentQueue<IWellavexEvent>();
         public Func<IntPtr, WellavexSession> NewSession = hwnd => null;
+        public Func<System.Drawing.Size, WellavexWrapper> WrapperFor = size => new WellavexWrapper(size);
         public int ProtocolVersion, ProductVersion;
 
         static Shell()
@@ -83,7 +84,7 @@ namespace WellavexCom.Tests
 
         public WellavexWrapper CreateWrapper(Control parent)
         {
-            var wrapper = new WellavexWrapper(parent.ClientSize);
+            var wrapper = WrapperFor(parent.ClientSize);
             parent.Controls.Add(wrapper);
             wrapper.CreateControl();
             Calls.Enqueue("CreateWrapper");
@@ -143,11 +144,29 @@ namespace WellavexCom.Tests
             Events.Enqueue("SessionCreatedFailed " + (int)hr);
         }
 
+        /// <summary>
+        /// While set and closed, the end of a request holds the component's event thread.
+        /// </summary>
+        public ManualResetEventSlim Gate;
+
         public override void OnEventRequestEnded(string sessionId, IWellavexEvent msg)
         {
             base.OnEventRequestEnded(sessionId, msg);
             Events.Enqueue("RequestEnded " + CurrentTransaction);
+            Gate?.Wait();
         }
+
+        private void Record(string name, IWellavexEvent msg, params string[] parameters)
+        {
+            Events.Enqueue(name + string.Concat(parameters.Select(p => msg.GetValue(p, out string v) ? " " + v : "")));
+        }
+
+        public override void OnEventFKeySent(string sessionId, IWellavexEvent msg) { base.OnEventFKeySent(sessionId, msg); Record("FKeySent", msg, "keyCode"); }
+        public override void OnEventTabOut(string sessionId, IWellavexEvent msg) { base.OnEventTabOut(sessionId, msg); Record("TabOut", msg, "forward"); }
+        public override void OnEventModalDeActivated(string sessionId, IWellavexEvent msg) { base.OnEventModalDeActivated(sessionId, msg); Record("ModalDeActivated", msg); }
+        public override void OnEventSetForegroundWindow(string sessionId, IWellavexEvent msg) { base.OnEventSetForegroundWindow(sessionId, msg); Record("SetForegroundWindow", msg); }
+        public override void OnEventUpdateSessionMessage(string sessionId, IWellavexEvent msg) { base.OnEventUpdateSessionMessage(sessionId, msg); Record("UpdateSessionMessage", msg, "Message"); }
+        public override void OnEventNotifyUserActive(string sessionId, IWellavexEvent msg) { base.OnEventNotifyUserActive(sessionId, msg); Record("UserIsActive", msg); }
 
         public override void OnEventRequestStarted(string sessionId, IWellavexEvent msg)
         {
