@@ -102,7 +102,6 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
 
                     if (NewBackendSession(parameters, session, okcode))
                     {
-                        _sessionLists.AddStartingSession(session);
                         return;
                     }
                 }
@@ -134,7 +133,6 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
                     {
                         if (NewBackendSession(parameters, session, okcode))
                         {
-                            _sessionLists.AddStartingSession(session);
                             return;
                         }
                     }
@@ -307,6 +305,8 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
                     }
 
                     Log<Ambits.WellaVex>.Verbose("Sending new session command to WELLAVEX with existing session id (" + oldSession.SessionId + ")");
+                    // Added before the command is sent, so that its SessionCreated finds it.
+                    _sessionLists.AddStartingSession(session);
                     _pipeManager.NewSession(oldSession.SessionId, p);
 
                     // Only one pending new-session request is remembered at a time. A later call

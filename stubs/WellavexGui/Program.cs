@@ -4,8 +4,10 @@
 // from the commands it got. Each session is an X11 window, a child of the parent window handle it
 // was sent. Transactions and OK codes stand for what a user does in its windows: transaction
 // POPUP opens a modal popup over the current screen (F12 closes it), WAIT keeps its request running until
-// StopTransaction, "/h" switches the debugger on, "/tabout" leaves its last field, "/nex" ends
-// the program. "-install" registers its folder as the GUI program's installation on this machine.
+// StopTransaction, "/h" switches the debugger on, "/tabout" leaves its last field, "/o" with a
+// transaction opens a new window of the session's connection by itself, "/b" with a transaction
+// announces a backend session that waits for its parent, "/nex" ends the program. "-protocol N"
+// reports an older protocol version. "-install" registers its folder as the GUI program's installation on this machine.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -65,11 +67,12 @@ namespace WellavexGui
                 return Install();
             }
 
-            string pipe = null, token = null;
+            string pipe = null, token = null, protocol = "31";
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "-pipe") pipe = args[++i];
                 else if (args[i] == "-token") token = args[++i];
+                else if (args[i] == "-protocol") protocol = args[++i];
                 else pipe = args[i];
             }
 
@@ -83,7 +86,7 @@ namespace WellavexGui
             var server = new NamedPipeServerStream(commandPipe, PipeDirection.InOut, 1, PipeTransmissionMode.Byte);
             new Thread(() => ServeCommands(server)) { IsBackground = true }.Start();
 
-            Raise("UpAndRunning", null, P("CommandPipe", commandPipe), P("version", "31"), P("productVersion", "810"),
+            Raise("UpAndRunning", null, P("CommandPipe", commandPipe), P("version", protocol), P("productVersion", "810"),
                 P("token", token), P("isMultiMonitorDpiAware", "0"));
 
             // Events go out one at a time from this thread, each waiting for its answer, so that
@@ -245,12 +248,16 @@ namespace WellavexGui
         /// Opens a session's window in <paramref name="parent"/> (top level for 0) and announces
         /// it; the component's answer gives its ID, and the start screen follows.
         /// </summary>
-        private static Session Open(IntPtr parent, string systemId, string host, string client, string user, string language, string transaction)
+        private static Session Open(IntPtr parent, string systemId, string host, string client, string user, string language, string transaction, bool sameConnection)
         {
-            var s = new Session { SystemId = systemId, Host = host, Client = client, User = user, Language = language };
+            // a server reports its host name without the domain
+            var s = new Session { SystemId = systemId, Host = host?.Split('.')[0], Client = client, User = user, Language = language, Mode = 1 };
             lock (Sessions)
             {
-                s.Mode = Sessions.Count(o => o.SystemId == systemId && o.Client == client && o.User == user) + 1;
+                if (sameConnection)
+                {
+                    s.Mode = Sessions.Count(o => o.SystemId == systemId && o.Client == client && o.User == user) + 1;
+                }
                 Sessions.Add(s);
             }
             s.Window = CreateWindow(parent);
@@ -340,7 +347,31 @@ namespace WellavexGui
                     break;
                 case "CreateSession":
                     Open(Handle(p, "parentalHWND"), Get(p, "systemID"), Get(p, "host"), Get(p, "client"), Get(p, "user"),
-                        Get(p, "language"), Get(p, "transaction"));
+                        Get(p, "language"), Get(p, "transaction"), Get(p, "reuseConnection") == "1");
+                    break;
+                case "NewSession":
+                    if (s != null) OpenBeside(s, Handle(p, "parentalHWND"), "S000");
+                    break;
+                case "ParentForBackendSession":
+                    int.TryParse(Get(p, "index"), out int index);
+                    lock (BackendSessions)
+                    {
+                        if (index < BackendSessions.Count && BackendSessions[index] != null)
+                        {
+                            OpenBeside(BackendSessions[index], Handle(p, "hwndParentWindow"), BackendSessions[index].Transaction);
+                            BackendSessions[index] = null;
+                        }
+                    }
+                    break;
+                case "TabChanged":
+                    Show(Find(p, "sessionIdToHide"), false);
+                    Show(Find(p, "sessionIdToShow"), true);
+                    break;
+                case "StartSapShortcut":
+                    var shortcut = File.ReadAllLines(Get(p, "shortcutPath")).Select(l => l.Split(new[] { '=' }, 2)).Where(l => l.Length == 2)
+                        .GroupBy(l => l[0].Trim()).ToDictionary(g => g.Key, g => g.First()[1].Trim());
+                    Open(Handle(p, "parentHandle"), Get(shortcut, "System"), Get(shortcut, "Host"), Get(shortcut, "Client"), Get(shortcut, "User"),
+                        Get(shortcut, "Language"), Get(shortcut, "Command"), false);
                     break;
                 case "StartTransaction":
                     if (s != null) Request(s, Get(p, "transaction"));
@@ -403,6 +434,22 @@ namespace WellavexGui
                 RaiseFor(s, "TabOut", P("forward", "1"));
                 return;
             }
+            if (code.StartsWith("/o", StringComparison.OrdinalIgnoreCase))
+            {
+                OpenBeside(s, IntPtr.Zero, code.Length > 2 ? code.Substring(2).ToUpperInvariant() : "S000");
+                return;
+            }
+            if (code.StartsWith("/b", StringComparison.OrdinalIgnoreCase))
+            {
+                var waiting = new Session { SystemId = s.SystemId, Host = s.Host, Client = s.Client, User = s.User, Language = s.Language,
+                    Transaction = code.Length > 2 ? code.Substring(2).ToUpperInvariant() : "S000" };
+                lock (BackendSessions)
+                {
+                    BackendSessions.Add(waiting);
+                    Raise("NewBackendSessionReceived", null, P("index", BackendSessions.Count - 1));
+                }
+                return;
+            }
             if (code.Equals("/h", StringComparison.OrdinalIgnoreCase))
             {
                 s.DebuggerOkCode = true;
@@ -442,7 +489,25 @@ namespace WellavexGui
             Request(s, transaction);
         }
 
+        /// <summary>
+        /// A new session of the connection of <paramref name="s"/>.
+        /// </summary>
+        private static void OpenBeside(Session s, IntPtr parent, string transaction)
+        {
+            Open(parent, s.SystemId, s.Host, s.Client, s.User, s.Language, transaction, true);
+        }
+
         // ---- windows
+
+        private static void Show(Session s, bool show)
+        {
+            if (s != null)
+            {
+                if (show) X11.XMapWindow(_display, s.Window);
+                else X11.XUnmapWindow(_display, s.Window);
+                X11.XFlush(_display);
+            }
+        }
 
         private static IntPtr CreateWindow(IntPtr parent)
         {

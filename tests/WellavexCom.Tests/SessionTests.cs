@@ -37,7 +37,7 @@ namespace WellavexCom.Tests
                 Assert.Equal("Transaction SE80", session.CurrentTitle);
                 Assert.Equal("SAPMSE80", session.CurrentProgram);
                 Assert.Equal(100, session.CurrentScreenNo);
-                Assert.Equal("web.example", session.CurrentHost);
+                Assert.Equal("web", session.CurrentHost);
                 Assert.Equal("ABC(1)/100", session.CurrentTitlePrefix);
                 Assert.Equal(1, session.SessionNumber);
                 Assert.Equal(3600, session.AutoLogOutTime);
@@ -86,7 +86,7 @@ namespace WellavexCom.Tests
 
                 Assert.True(WellavexEnvironment.StopTransaction("S:1"));
 
-                Shell.WaitFor(() => session.Has("RequestEnded S000"), "the stop");
+                Shell.WaitFor(() => session.Events.Count(e => e == "RequestEnded S000") == 2, "the stop");
                 var infos = session.GetSessionInfos();
                 Assert.False(infos.IsBusy);
                 Assert.Equal("S000", infos.Transaction);
@@ -139,7 +139,7 @@ namespace WellavexCom.Tests
 
                 Assert.True(WellavexEnvironment.SendBackKeys("S:1"));
                 Assert.Equal(WellavexSession.StateT.BackKeysSent, session.State);
-                Shell.WaitFor(() => session.Has("RequestEnded S000"), "the start screen");
+                Shell.WaitFor(() => session.Events.Count(e => e == "RequestEnded S000") == 2, "the start screen again");
                 Assert.Contains("FKeySent 15", session.Events);
                 Assert.False(WellavexEnvironment.SendBackKeys("unknown"));
             }

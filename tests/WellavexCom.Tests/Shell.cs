@@ -68,19 +68,28 @@ namespace WellavexCom.Tests
 
         public WellaVexSessionParameters Parameters(string url, Control parent)
         {
+            var wellavexUrl = new WellavexUrl(url);
             return new WellaVexSessionParameters
             {
-                Url = new WellavexUrl(url),
+                Client = wellavexUrl.Client,
+                Language = wellavexUrl.Language,
+                Url = wellavexUrl,
                 User = "JDOE",
                 ParentWindow = parent,
                 AccSettings = WellavexEnvironment.CurrentAccSettings(),
-                WellavexAppearance = WellavexEnvironment.CurrentWellavexAppearance(),
-                ReuseGuiConnection = true
+                WellavexAppearance = WellavexEnvironment.CurrentWellavexAppearance()
             };
         }
 
         public WellavexSession GetNewSession(IntPtr hWndMainFrame) { Calls.Enqueue("GetNewSession"); return NewSession(hWndMainFrame); }
-        public WellavexSession GetNewWaitingSession() { Calls.Enqueue("GetNewWaitingSession"); return new RecordingSession(null); }
+        public readonly ConcurrentQueue<RecordingSession> Waiting = new ConcurrentQueue<RecordingSession>();
+
+        public WellavexSession GetNewWaitingSession()
+        {
+            var session = new RecordingSession(null);
+            Waiting.Enqueue(session);
+            return session;
+        }
 
         public WellavexWrapper CreateWrapper(Control parent)
         {
@@ -161,6 +170,7 @@ namespace WellavexCom.Tests
             Events.Enqueue(name + string.Concat(parameters.Select(p => msg.GetValue(p, out string v) ? " " + v : "")));
         }
 
+        public override void OnEventNewBackendSessionReceived(string sessionId, IWellavexEvent msg) { base.OnEventNewBackendSessionReceived(sessionId, msg); Record("NewBackendSessionReceived", msg, "index"); }
         public override void OnEventFKeySent(string sessionId, IWellavexEvent msg) { base.OnEventFKeySent(sessionId, msg); Record("FKeySent", msg, "keyCode"); }
         public override void OnEventTabOut(string sessionId, IWellavexEvent msg) { base.OnEventTabOut(sessionId, msg); Record("TabOut", msg, "forward"); }
         public override void OnEventModalDeActivated(string sessionId, IWellavexEvent msg) { base.OnEventModalDeActivated(sessionId, msg); Record("ModalDeActivated", msg); }
