@@ -6,8 +6,11 @@
 // POPUP opens a modal popup over the current screen (F12 closes it), WAIT keeps its request running until
 // StopTransaction, "/h" switches the debugger on, "/tabout" leaves its last field, "/o" with a
 // transaction opens a new window of the session's connection by itself, "/b" with a transaction
-// announces a backend session that waits for its parent, "/nex" ends the program. "-protocol N"
-// reports an older protocol version. "-install" registers its folder as the GUI program's installation on this machine.
+// announces a backend session that waits for its parent, "/lsapi" with a function calls the
+// shell through LSAPI once it is set up, "/joule" clicks the assistant button while it is shown,
+// a subscribed hotkey sent as a key is pressed, "/nex" ends the program. Entry dialogs save the
+// entry they are given in entries.txt beside the program. Each command is printed with its
+// params. "-protocol N" reports an older protocol version. "-install" registers its folder as the GUI program's installation on this machine.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -32,8 +35,8 @@ namespace WellavexGui
         public int Mode;
         public string Transaction = "S000";
         public bool Busy;
-        public bool DebuggerOkCode;
-        public readonly List<string> Hotkeys = new List<string>();
+        public bool Joule;
+        public readonly Dictionary<string, string> Hotkeys = new Dictionary<string, string>();
 
         public string Program => Transaction == "S000" ? "SAPMSYST" : "SAPM" + Transaction;
         public int ScreenNo => Transaction == "S000" ? 40 : 100;
@@ -54,6 +57,7 @@ namespace WellavexGui
         private static IntPtr _display;
         private static readonly X11.ErrorHandler IgnoreErrors = (d, e) => 0;
         private static bool _ending;
+        private static string _lsapiVersion;
 
         /// <summary>
         /// The events a command raises, held back until its answer is written.
@@ -284,7 +288,7 @@ namespace WellavexGui
                 while ((document = Read(server, "Command")) != null)
                 {
                     string name = Name(document, out var p);
-                    Console.WriteLine(name);
+                    Console.WriteLine(name + string.Concat(p.Select(x => " " + x.Key + "=" + x.Value)));
                     var answer = new List<KeyValuePair<string, string>> { P("hr", 0) };
                     _raisedByCommand = new List<Action>();
                     Action after = Handle(name, p, answer);
@@ -406,6 +410,39 @@ namespace WellavexGui
                             P("modeNumber", s.Mode), P("user", s.User) });
                     }
                     break;
+                case "SubscribeHotkeys":
+                    if (s != null)
+                    {
+                        int.TryParse(Get(p, "noOfKeys"), out int keys);
+                        s.Hotkeys.Clear();
+                        for (int i = 0; i < keys; i++) s.Hotkeys[Get(p, "keyCode#" + i)] = Get(p, "description#" + i);
+                    }
+                    break;
+                case "InitLSAPI":
+                    _lsapiVersion = Get(p, "LSAPIVersion");
+                    break;
+                case "ChangeInsertMode":
+                    if (s != null) RaiseFor(s, "InsertModeChanged", P("insertMode", Get(p, "insertMode")));
+                    break;
+                case "AIJouleIntegration":
+                    if (s != null) s.Joule = Get(p, "showJouleButton") == "1";
+                    break;
+                case "KeepAlive":
+                    if (s != null) RaiseFor(s, "UserIsActive", P("AutoLogoutTimeRemaining", AutoLogoutTime), P("AutoLogoutTimeServer", AutoLogoutTime), P("AutoLogoutTimeExteded", "1"));
+                    break;
+                case "GetScriptingObject":
+                    answer.Add(P("rotName", "WellavexScripting:" + System.Diagnostics.Process.GetCurrentProcess().Id));
+                    answer.Add(P("oneTimeKey", Guid.NewGuid().ToString("N")));
+                    break;
+                case "Test":
+                    answer.AddRange(p);
+                    break;
+                case "CreateConnectionEntry":
+                case "CreateShortcutEntry":
+                case "ModifyConnectionEntry":
+                case "ModifyShortcutEntry":
+                    Entry(name, p);
+                    break;
                 case "Shutdown":
                     return () =>
                     {
@@ -450,9 +487,22 @@ namespace WellavexGui
                 }
                 return;
             }
+            if (code.StartsWith("/lsapi", StringComparison.OrdinalIgnoreCase))
+            {
+                if (_lsapiVersion != null)
+                {
+                    Raise("InvokeLSAPI", answer => Console.WriteLine("InvokeLSAPI answered" + string.Concat(answer.Select(x => " " + x.Key + "=" + x.Value))),
+                        P("ID", s.Id), P("version", _lsapiVersion), P("function", code.Substring(6).Trim()));
+                }
+                return;
+            }
+            if (code.Equals("/joule", StringComparison.OrdinalIgnoreCase))
+            {
+                if (s.Joule) RaiseFor(s, "AIJouleBtnClick");
+                return;
+            }
             if (code.Equals("/h", StringComparison.OrdinalIgnoreCase))
             {
-                s.DebuggerOkCode = true;
                 RaiseFor(s, "UpdateSessionMessage", P("id", s.Id), P("Message", "Debugging switched on"), P("MessageType", 5),
                     P("MessageId", "SY"), P("MessageNumber", "001"), P("MessageAsPopup", "0"));
                 return;
@@ -472,6 +522,11 @@ namespace WellavexGui
             for (int i = 0; i < count; i++)
             {
                 string key = Get(p, "keyCode#" + i);
+                if (s.Hotkeys.TryGetValue(key, out string description))
+                {
+                    RaiseFor(s, "SubscribedHotkeyPressed", P("keyCode", key), P("description", description));
+                    continue;
+                }
                 RaiseFor(s, "FKeySent", P("keyCode", key));
                 if (key == "12" && s.Popup != IntPtr.Zero)
                 {
@@ -487,6 +542,36 @@ namespace WellavexGui
                 }
             }
             Request(s, transaction);
+        }
+
+        /// <summary>
+        /// The entry dialog: a new entry is saved under a new uuid and named after its system (a
+        /// shortcut after its number); a changed one keeps its uuid and gets the name it was sent.
+        /// </summary>
+        private static void Entry(string command, Dictionary<string, string> p)
+        {
+            string file = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "entries.txt");
+            var entries = File.Exists(file) ? File.ReadAllLines(file).Select(l => l.Split('\t')).ToList() : new List<string[]>();
+            string kind = command.Contains("Connection") ? "Connection" : "Shortcut";
+            string uuid = Get(p, "uuid"), name = Get(p, "name");
+            if (command.StartsWith("Create"))
+            {
+                uuid = Guid.NewGuid().ToString();
+                name = kind == "Connection" ? Get(p, "systemID") : "Shortcut " + (entries.Count(e => e[0] == kind) + 1);
+                entries.Add(new[] { kind, uuid, name, Get(p, "workspaceNodeUuid") ?? "" });
+            }
+            else
+            {
+                var entry = entries.FirstOrDefault(e => e[0] == kind && e[1] == uuid);
+                if (entry == null)
+                {
+                    return;
+                }
+                entry[2] = name;
+            }
+            File.WriteAllLines(file, entries.Select(e => string.Join("\t", e)));
+            Raise(kind + "Entry" + (command.StartsWith("Create") ? "Created" : "Modified"), null, P("uuid", uuid), P("name", name),
+                P("workspaceNodeUuid", Get(p, "workspaceNodeUuid")));
         }
 
         /// <summary>

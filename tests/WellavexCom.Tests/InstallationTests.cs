@@ -92,21 +92,15 @@ namespace WellavexCom.Tests
         [Fact]
         public void AGuiProgramWithTheWrongTokenFailsTheHandshake()
         {
-            string script = Path.Combine(Path.GetTempPath(), "impostor.sh");
-            string log = script + ".log";
-            File.WriteAllText(script, "#!/bin/sh\nexec mono \"" + Shell.StandIn + "\" -pipe \"$2\" -token wrong > \"" + log + "\"\n");
-            Process.Start("chmod", "+x " + script).WaitForExit();
-            File.Delete(log);
-            var shell = new Shell();
-            WellavexEnvironment.Create(script, WellavexUrl.Theme.Corbu, 100, shell, shell, shell, true);
+            var shell = Shell.Create("-token wrong");
             // not awaited: after a failed handshake, the start waits for its time-out
-            var start = WellavexEnvironment.InitPipes();
+            _ = WellavexEnvironment.InitPipes();
 
             Shell.WaitFor(() => shell.Calls.Any(c => c.StartsWith("OnPipesShutdown")), "the failed handshake");
             Assert.DoesNotContain("OnPipeUpAndRunning", shell.Calls);
             WellavexEnvironment.WellavexProcess.Kill();
             WellavexEnvironment.WellavexProcess.WaitForExit();
-            Assert.DoesNotContain("Initialize", File.ReadAllLines(log));
+            Assert.DoesNotContain(shell.Commands, c => c.StartsWith("Initialize"));
             shell.Dispose();
         }
     }

@@ -182,10 +182,7 @@ namespace WellavexCom.Tests
         [Fact]
         public async Task BelowProtocol14BusySessionsGetANormalNewSession()
         {
-            string script = Path.Combine(Path.GetTempPath(), "protocol13.sh");
-            File.WriteAllText(script, "#!/bin/sh\nexec mono \"" + Shell.StandIn + "\" \"$@\" -protocol 13\n");
-            Process.Start("chmod", "+x " + script).WaitForExit();
-            using (var shell = await Shell.Start(script))
+            using (var shell = await Shell.Start("-protocol 13"))
             {
                 var busy = await Open(shell, "R:1");
                 WellavexEnvironment.NavigateTo("R:1", To("WAIT"));

@@ -45,12 +45,30 @@ namespace WellavexCom.Tests
         }
 
         /// <summary>
-        /// Creates the environment with the stand-in GUI program and starts it.
+        /// Where the stand-in prints the commands it gets.
         /// </summary>
-        public static async Task<Shell> Start(string exe = null)
+        public string Printout;
+
+        public string[] Commands => File.Exists(Printout) ? File.ReadAllLines(Printout) : new string[0];
+
+        /// <summary>
+        /// Creates the environment with the stand-in GUI program, which it starts with the
+        /// component's arguments followed by <paramref name="standInArgs"/>.
+        /// </summary>
+        public static Shell Create(string standInArgs = "")
         {
             var shell = new Shell();
-            WellavexEnvironment.Create(exe ?? StandIn, WellavexUrl.Theme.Corbu, 100, shell, shell, shell, true);
+            shell.Printout = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N") + ".txt");
+            string script = shell.Printout + ".sh";
+            File.WriteAllText(script, "#!/bin/sh\nexec mono \"" + StandIn + "\" \"$@\" " + standInArgs + " > \"" + shell.Printout + "\"\n");
+            Process.Start("chmod", "+x " + script).WaitForExit();
+            WellavexEnvironment.Create(script, WellavexUrl.Theme.Corbu, 100, shell, shell, shell, true);
+            return shell;
+        }
+
+        public static async Task<Shell> Start(string standInArgs = "")
+        {
+            var shell = Create(standInArgs);
             await WellavexEnvironment.InitPipes();
             return shell;
         }
@@ -171,6 +189,22 @@ namespace WellavexCom.Tests
         }
 
         public override void OnEventNewBackendSessionReceived(string sessionId, IWellavexEvent msg) { base.OnEventNewBackendSessionReceived(sessionId, msg); Record("NewBackendSessionReceived", msg, "index"); }
+        public override void OnEventSubscribedHotkeyPressed(string sessionId, IWellavexEvent msg) { base.OnEventSubscribedHotkeyPressed(sessionId, msg); Record("SubscribedHotkeyPressed", msg, "keyCode", "description"); }
+        public override void OnEventInsertModeChanged(string sessionId, IWellavexEvent msg) { base.OnEventInsertModeChanged(sessionId, msg); Record("InsertModeChanged", msg, "insertMode"); }
+        public override void OnEventAiJouleBtnClick(string sessionId, IWellavexEvent msg) { base.OnEventAiJouleBtnClick(sessionId, msg); Record("AIJouleBtnClick", msg); }
+        public override void OnEventInvokeLSAPI(string sessionId, IWellavexEvent msg) { base.OnEventInvokeLSAPI(sessionId, msg); Record("InvokeLSAPI", msg, "function"); }
+
+        /// <summary>
+        /// The shell's answer to an LSAPI call.
+        /// </summary>
+        public override void OnEventInvokeLSAPI_Answer(IWellavexEvent @event, ref EncodedParameterMap map)
+        {
+            base.OnEventInvokeLSAPI_Answer(@event, ref map);
+            map = new EncodedParameterMap { { "result", CurrentUser } };
+        }
+
+        public void Subscribe(params KeyDef[] keys) => SubscribeToHotkeys(keys);
+
         public override void OnEventFKeySent(string sessionId, IWellavexEvent msg) { base.OnEventFKeySent(sessionId, msg); Record("FKeySent", msg, "keyCode"); }
         public override void OnEventTabOut(string sessionId, IWellavexEvent msg) { base.OnEventTabOut(sessionId, msg); Record("TabOut", msg, "forward"); }
         public override void OnEventModalDeActivated(string sessionId, IWellavexEvent msg) { base.OnEventModalDeActivated(sessionId, msg); Record("ModalDeActivated", msg); }
