@@ -15,14 +15,6 @@ namespace WellavexCom.Tests
     {
         private const string Url = "https://web.example/sap/bc/gui/sap/its/webgui;~sysid=ABC;~service=3200?~transaction=VA01&sap-client=100&sap-language=EN";
 
-        private static async Task<RecordingSession> Open(Shell shell, string id)
-        {
-            var session = new RecordingSession(id);
-            await WellavexEnvironment.CreateSession(shell.Parameters(Url, shell.Form), session, null);
-            Shell.WaitFor(() => session.Has("RequestEnded VA01"), id + "'s start");
-            return session;
-        }
-
         private static string Value(IWellavexEvent msg, string name) => msg.GetValue(name, out string value) ? value : null;
 
         [Fact]
@@ -65,7 +57,7 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                var session = await Open(shell, "C:1");
+                var session = await shell.Open("C:1", Url);
                 WellavexEnvironment.OnMainframeActivated("C:1", true);
                 WellavexEnvironment.OnMainframeSizeMove("C:1", true);
                 WellavexEnvironment.OnMainframeDeactivated("C:1");
@@ -93,7 +85,7 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                var session = await Open(shell, "C:1");
+                var session = await shell.Open("C:1", Url);
                 session.Subscribe(new KeyDef(113, false, true, false, "Search"));
 
                 WellavexEnvironment.SendFkey("C:1", new uint[] { 113, 5 });
@@ -109,7 +101,7 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                var session = await Open(shell, "C:1");
+                var session = await shell.Open("C:1", Url);
                 WellavexEnvironment.SendOkCode("C:1", "/lsapi getUser");
                 WellavexEnvironment.InitLsapi(200, "1", (LsapiConnectionType)1, "https://login.example");
                 Assert.Contains(shell.Commands, c => c.StartsWith("InitLSAPI") && c.Contains("LSAPIConnectionType=1") && c.Contains("LSAPILoginUrl=https://login.example"));
@@ -126,7 +118,7 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                var session = await Open(shell, "C:1");
+                var session = await shell.Open("C:1", Url);
                 Assert.True(WellavexEnvironment.NotifyAppearanceSettingsChanged());
                 Assert.Contains(shell.Commands, c => c.StartsWith("AppearanceSettingChanged") && c.Contains("fontSize=100"));
 
@@ -141,7 +133,7 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start("-protocol 13"))
             {
-                await Open(shell, "C:1");
+                await shell.Open("C:1", Url);
                 Assert.False(WellavexEnvironment.NotifyAppearanceSettingsChanged());
                 WellavexEnvironment.OpenScriptRecordingDialog("C:1");
                 Assert.DoesNotContain(shell.Commands, c => c.StartsWith("AppearanceSettingChanged") || c.StartsWith("OpenRecordingDialog"));
@@ -153,7 +145,7 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                var created = await Open(shell, "C:1");
+                var created = await shell.Open("C:1", Url);
                 created.Gate = new ManualResetEventSlim(false);
                 WellavexEnvironment.NavigateTo("C:1", new WellavexUrl(Url).Clone("SE38"));
                 Shell.WaitFor(() => created.Has("RequestEnded SE38"), "the event thread to be held");
@@ -177,7 +169,7 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                var session = await Open(shell, "C:1");
+                var session = await shell.Open("C:1", Url);
 
                 WellavexEnvironment.KeepAlive("C:1");
                 WellavexEnvironment.OpenScriptRecordingDialog("C:1");
@@ -193,7 +185,7 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                var session = await Open(shell, "C:1");
+                var session = await shell.Open("C:1", Url);
                 var environment = WellavexEnvironment.INSTANCE;
 
                 // the engine is reached through COM, which Mono lacks

@@ -14,14 +14,6 @@ namespace WellavexCom.Tests
     {
         private const string Url = "https://web.example/sap/bc/gui/sap/its/webgui;~sysid=ABC;~service=3200?~transaction=S000&sap-client=100&sap-language=EN";
 
-        private static async Task<RecordingSession> Open(Shell shell, string id, string url = Url, object tag = null)
-        {
-            var session = new RecordingSession(id);
-            await WellavexEnvironment.CreateSession(shell.Parameters(url, shell.Form), session, tag);
-            Shell.WaitFor(() => session.Events.Any(e => e.StartsWith("RequestEnded")), id + "'s start");
-            return session;
-        }
-
         private static WellavexUrl To(string transaction) => new WellavexUrl(Url).Clone(transaction);
 
         [Fact]
@@ -29,7 +21,7 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                var first = await Open(shell, "R:1");
+                var first = await shell.Open("R:1", Url);
                 var window = first.MainFrameWindowHandle;
 
                 Assert.True(WellavexEnvironment.AddSessionToCacheIfNecessary("R:1"));
@@ -52,8 +44,8 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                await Open(shell, "R:1");
-                await Open(shell, "R:2");
+                await shell.Open("R:1", Url);
+                await shell.Open("R:2", Url);
                 Assert.False(WellavexEnvironment.AddSessionToCacheIfNecessary("R:1"));
                 Assert.False(WellavexEnvironment.AddSessionToCacheIfNecessary("unknown"));
 
@@ -61,7 +53,7 @@ namespace WellavexCom.Tests
                 Shell.WaitFor(() => shell.Calls.Contains("DisposeWrapper"), "the destroy");
                 Assert.True(WellavexEnvironment.AddSessionToCacheIfNecessary("R:1"));
 
-                var other = await Open(shell, "R:3", Url.Replace("sap-client=100", "sap-client=200"));
+                var other = await shell.Open("R:3", Url.Replace("sap-client=100", "sap-client=200"));
                 Assert.Equal("R:3", other.SessionId);
                 Assert.Equal("200", other.CurrentClient);
             }
@@ -72,13 +64,13 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                await Open(shell, "R:1");
+                await shell.Open("R:1", Url);
                 WellavexEnvironment.AddSessionToCacheIfNecessary("R:1");
 
                 WellavexEnvironment.DestroyCachedSessions();
 
                 Shell.WaitFor(() => shell.Calls.Contains("DisposeWrapper"), "the cached session's destroy");
-                await Open(shell, "R:2", Url.Replace("sap-client=100", "sap-client=200"));
+                await shell.Open("R:2", Url.Replace("sap-client=100", "sap-client=200"));
                 Assert.True(WellavexEnvironment.AddSessionToCacheIfNecessary("R:2"));
             }
         }
@@ -88,8 +80,8 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                var first = await Open(shell, "R:1");
-                var second = await Open(shell, "R:2");
+                var first = await shell.Open("R:1", Url);
+                var second = await shell.Open("R:2", Url);
                 var own = new RecordingSession("R:3");
                 var parameters = shell.Parameters(Url, shell.Form);
                 parameters.Language = "DE";
@@ -111,10 +103,10 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                var first = await Open(shell, "R:0");
+                var first = await shell.Open("R:0", Url);
                 for (int i = 1; i < 6; i++)
                 {
-                    await Open(shell, "R:" + i);
+                    await shell.Open("R:" + i, Url);
                 }
                 Assert.False(WellavexEnvironment.PossibleMaxSessionReachedState("R:0", "R:6", true));
 
@@ -134,11 +126,13 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                var busy = await Open(shell, "R:1");
+                var busy = await shell.Open("R:1", Url);
                 WellavexEnvironment.NavigateTo("R:1", To("WAIT"));
                 Shell.WaitFor(() => busy.IsBusy, "the long request");
 
-                var session = await Open(shell, "R:2", Url.Replace("S000", "VA02"));
+                var session = new RecordingSession("R:2");
+                await WellavexEnvironment.CreateSession(shell.Parameters(Url.Replace("S000", "VA02"), shell.Form), session, null);
+                Shell.WaitFor(() => session.Has("RequestEnded S000"), "the new backend session");
                 Assert.True(WellavexEnvironment.NeedToStartTransaction("R:2"));
                 WellavexEnvironment.TryToNavigateInNewBackendSession("R:2");
 
@@ -153,8 +147,8 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                await Open(shell, "R:1");
-                var session = await Open(shell, "R:2", Url.Replace("S000", "VA02"));
+                await shell.Open("R:1", Url);
+                var session = await shell.Open("R:2", Url.Replace("S000", "VA02"));
 
                 Shell.WaitFor(() => session.Has("RequestEnded VA02"), "the transaction");
                 Assert.False(WellavexEnvironment.NeedToStartTransaction("R:2"));
@@ -166,11 +160,11 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                await Open(shell, "R:1");
-                await Open(shell, "R:2", Url.Replace("sap-client=100", "sap-client=200"));
+                await shell.Open("R:1", Url);
+                await shell.Open("R:2", Url.Replace("sap-client=100", "sap-client=200"));
 
                 var tab = new NewTabParameters("/nse16") { SessionIdOfCurrentTab = "R:2" };
-                var session = await Open(shell, "R:3", Url, tab);
+                var session = await shell.Open("R:3", Url, tab);
                 Assert.True(WellavexEnvironment.NeedToStartTransaction("R:3"));
                 WellavexEnvironment.TryToNavigateInNewBackendSession("R:3");
 
@@ -184,11 +178,11 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start("-protocol 13"))
             {
-                var busy = await Open(shell, "R:1");
+                var busy = await shell.Open("R:1", Url);
                 WellavexEnvironment.NavigateTo("R:1", To("WAIT"));
                 Shell.WaitFor(() => busy.IsBusy, "the long request");
 
-                var session = await Open(shell, "R:2", Url.Replace("S000", "VA02"));
+                var session = await shell.Open("R:2", Url.Replace("S000", "VA02"));
 
                 Shell.WaitFor(() => session.Has("RequestEnded VA02"), "the transaction");
                 Assert.Equal(13, shell.ProtocolVersion);
@@ -201,7 +195,7 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                var source = await Open(shell, "R:1");
+                var source = await shell.Open("R:1", Url);
                 var own = new RecordingSession("SHELL:1");
                 shell.NewSession = hwnd => own;
 
@@ -224,7 +218,7 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                await Open(shell, "R:1");
+                await shell.Open("R:1", Url);
                 WellavexEnvironment.SendOkCode("R:1", "/bsu01");
                 Shell.WaitFor(() => shell.Waiting.Any(w => w.Has("NewBackendSessionReceived 0")), "the waiting session");
                 var waiting = shell.Waiting.Single();
@@ -243,8 +237,8 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                var first = await Open(shell, "R:1");
-                var second = await Open(shell, "R:2");
+                var first = await shell.Open("R:1", Url);
+                var second = await shell.Open("R:2", Url);
 
                 Assert.True(WellavexEnvironment.TabChanged("R:1", "R:2"));
 

@@ -14,14 +14,6 @@ namespace WellavexCom.Tests
     {
         private const string Url = "https://web.example/sap/bc/gui/sap/its/webgui;~sysid=ABC;~service=3200?~transaction=VA01&sap-client=100&sap-language=EN";
 
-        private static async Task<RecordingSession> Open(Shell shell, string id, string url = Url)
-        {
-            var session = new RecordingSession(id);
-            await WellavexEnvironment.CreateSession(shell.Parameters(url, shell.Form), session, null);
-            Shell.WaitFor(() => session.Has("RequestEnded " + new WellavexUrl(url).Transaction), id + "'s first transaction");
-            return session;
-        }
-
         private static WellavexUrl To(string transaction) => new WellavexUrl(Url).Clone(transaction);
 
         [Fact]
@@ -29,7 +21,7 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                var session = await Open(shell, "S:1");
+                var session = await shell.Open("S:1", Url);
 
                 Assert.True(WellavexEnvironment.NavigateTo("S:1", To("SE80")));
 
@@ -52,7 +44,7 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                var first = await Open(shell, "S:1");
+                var first = await shell.Open("S:1", Url);
                 first.Gate = new ManualResetEventSlim(false);
                 WellavexEnvironment.NavigateTo("S:1", To("SE38"));
                 Shell.WaitFor(() => first.Has("RequestEnded SE38"), "the event thread to be held");
@@ -78,7 +70,7 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                var session = await Open(shell, "S:1");
+                var session = await shell.Open("S:1", Url);
                 WellavexEnvironment.NavigateTo("S:1", To("WAIT"));
                 Shell.WaitFor(() => session.Events.Count(e => e == "RequestStarted") == 3, "the long request");
                 Assert.True(session.IsBusy);
@@ -100,7 +92,7 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                var session = await Open(shell, "S:1");
+                var session = await shell.Open("S:1", Url);
 
                 Assert.True(WellavexEnvironment.SendOkCode("S:1", "/nse16"));
                 Shell.WaitFor(() => session.Has("RequestEnded SE16"), "the OK code's transaction");
@@ -125,7 +117,7 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                var session = await Open(shell, "S:1");
+                var session = await shell.Open("S:1", Url);
                 WellavexEnvironment.NavigateTo("S:1", To("POPUP"));
                 Shell.WaitFor(() => session.IsModal, "the popup");
                 Assert.NotEqual(IntPtr.Zero, session.HwndModal);
@@ -150,7 +142,7 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                var session = await Open(shell, "S:1");
+                var session = await shell.Open("S:1", Url);
                 var wrapper = session.Wrapper;
                 session.SessionIdObject = new SessionId();
                 Assert.Same(session.SessionIdObject, WellavexEnvironment.GetSessionIdFromList("S:1"));
@@ -170,8 +162,8 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                var removed = await Open(shell, "S:1");
-                var other = await Open(shell, "S:2");
+                var removed = await shell.Open("S:1", Url);
+                var other = await shell.Open("S:2", Url);
 
                 WellavexEnvironment.RemoveSessionFromSessionList("S:1");
                 WellavexEnvironment.NavigateTo("S:1", To("SE11"));
@@ -197,7 +189,7 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                var session = await Open(shell, "S:1");
+                var session = await shell.Open("S:1", Url);
                 var child = session.MainFrameWindowHandle;
 
                 session.Wrapper.Size = new Size(500, 300);
@@ -213,7 +205,7 @@ namespace WellavexCom.Tests
             using (var shell = await Shell.Start())
             {
                 shell.WrapperFor = size => new StatusBarWrapper(size, false);
-                var session = await Open(shell, "S:1");
+                var session = await shell.Open("S:1", Url);
                 var child = session.MainFrameWindowHandle;
                 var wrapper = session.Wrapper;
                 int statusBar = wrapper.ToDevicePixels(20);

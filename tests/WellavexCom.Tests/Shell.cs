@@ -84,6 +84,17 @@ namespace WellavexCom.Tests
             }
         }
 
+        /// <summary>
+        /// Opens a session in the form and waits for the end of its URL's transaction.
+        /// </summary>
+        public async Task<RecordingSession> Open(string id, string url, object tag = null)
+        {
+            var session = new RecordingSession(id);
+            await WellavexEnvironment.CreateSession(Parameters(url, Form), session, tag);
+            WaitFor(() => session.Has("RequestEnded " + new WellavexUrl(url).Transaction), id + "'s start");
+            return session;
+        }
+
         public WellaVexSessionParameters Parameters(string url, Control parent)
         {
             var wellavexUrl = new WellavexUrl(url);

@@ -17,11 +17,25 @@ namespace WellavexCom.Tests
             using (var shell = await Shell.Start())
             {
                 Assert.Equal(WellavexEnvironment.WinguiProblem.Ok, WellavexEnvironment.INSTANCE.WinguiUsage);
+                Assert.True(WellavexEnvironment.IsWinguiInstalled);
+                Assert.Equal("7700.0.1.0", WellavexEnvironment.WellaVexVersion);
                 Assert.True(WellavexEnvironment.IsWellavexRunning);
                 Shell.WaitFor(() => shell.Calls.Contains("OnPipeUpAndRunning"), "OnPipeUpAndRunning");
                 Assert.Equal(31, shell.ProtocolVersion);
                 Assert.Equal(810, shell.ProductVersion);
             }
+        }
+
+        [Fact]
+        public void TheWorkplaceModeIsSetOnlyWhenMarked()
+        {
+            Environment.SetEnvironmentVariable("WELLAVEX_INPLACE", null);
+            WellavexEnvironment.ActivateWorkplaceModeFallback();
+            Assert.Null(Environment.GetEnvironmentVariable("WELLAVEX_INPLACE"));
+
+            WellavexEnvironment.MarkToSetWorkplaceMode();
+            WellavexEnvironment.ActivateWorkplaceModeFallback();
+            Assert.Equal("1", Environment.GetEnvironmentVariable("WELLAVEX_INPLACE"));
         }
 
         [Fact]
