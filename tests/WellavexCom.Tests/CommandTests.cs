@@ -68,14 +68,12 @@ namespace WellavexCom.Tests
                 Assert.Contains(shell.Commands, c => c.StartsWith("MainFrameIsInactive"));
                 Assert.Contains(shell.Commands, c => c.StartsWith("SetFocus") && c.Contains("focusAction=10") && c.Contains("rcLeft=1") && c.Contains("rcBottom=6"));
 
-                session.Gate = new ManualResetEventSlim(false);
-                WellavexEnvironment.NavigateTo("C:1", new WellavexUrl(Url).Clone("SE38"));
-                Shell.WaitFor(() => session.Has("RequestEnded SE38"), "the event thread to be held");
+                session.HoldEventThread(new WellavexUrl(Url));
                 await WellavexEnvironment.CreateSession(shell.Parameters(Url, shell.Form), new RecordingSession("C:2"), null);
                 WellavexEnvironment.OnMainframeActivated("C:2", false);
                 WellavexEnvironment.OnMainframeSizeMove("C:2", false);
                 WellavexEnvironment.OnMainframeDeactivated("C:2");
-                session.Gate.Set();
+                session.ReleaseEventThread();
                 Assert.DoesNotContain(shell.Commands, c => c.StartsWith("MainFrame") && c.Contains("id=C:2"));
             }
         }
@@ -146,9 +144,7 @@ namespace WellavexCom.Tests
             using (var shell = await Shell.Start())
             {
                 var created = await shell.Open("C:1", Url);
-                created.Gate = new ManualResetEventSlim(false);
-                WellavexEnvironment.NavigateTo("C:1", new WellavexUrl(Url).Clone("SE38"));
-                Shell.WaitFor(() => created.Has("RequestEnded SE38"), "the event thread to be held");
+                created.HoldEventThread(new WellavexUrl(Url));
                 var starting = new RecordingSession("C:2");
                 await WellavexEnvironment.CreateSession(shell.Parameters(Url, shell.Form), starting, null);
 
@@ -156,7 +152,7 @@ namespace WellavexCom.Tests
 
                 Assert.Contains(shell.Commands, c => c.StartsWith("AIJouleIntegration") && c.Contains("id=C:1") && c.Contains("showJouleButton=1"));
                 Assert.DoesNotContain(shell.Commands, c => c.StartsWith("AIJouleIntegration") && c.Contains("id=C:2"));
-                created.Gate.Set();
+                created.ReleaseEventThread();
                 Shell.WaitFor(() => shell.Commands.Any(c => c.StartsWith("AIJouleIntegration") && c.Contains("id=C:2")), "the started session");
 
                 WellavexEnvironment.SendOkCode("C:2", "/joule");

@@ -110,14 +110,12 @@ namespace WellavexCom.Tests
                 }
                 Assert.False(WellavexEnvironment.PossibleMaxSessionReachedState("R:0", "R:6", true));
 
-                first.Gate = new ManualResetEventSlim(false);
-                WellavexEnvironment.NavigateTo("R:0", To("SE38"));
-                Shell.WaitFor(() => first.Has("RequestEnded SE38"), "the event thread to be held");
+                first.HoldEventThread(new WellavexUrl(Url));
                 await WellavexEnvironment.CreateSession(shell.Parameters(Url, shell.Form), new RecordingSession("R:6"), null);
 
                 Assert.True(WellavexEnvironment.PossibleMaxSessionReachedState("R:0", "R:6", true));
                 Assert.False(WellavexEnvironment.PossibleMaxSessionReachedState("R:0", "R:6", false));
-                first.Gate.Set();
+                first.ReleaseEventThread();
             }
         }
 

@@ -45,9 +45,7 @@ namespace WellavexCom.Tests
             using (var shell = await Shell.Start())
             {
                 var first = await shell.Open("S:1", Url);
-                first.Gate = new ManualResetEventSlim(false);
-                WellavexEnvironment.NavigateTo("S:1", To("SE38"));
-                Shell.WaitFor(() => first.Has("RequestEnded SE38"), "the event thread to be held");
+                first.HoldEventThread(new WellavexUrl(Url));
 
                 var navigated = new RecordingSession("S:2");
                 var destroyed = new RecordingSession("S:3");
@@ -57,7 +55,7 @@ namespace WellavexCom.Tests
                 Assert.Equal(WellavexSession.StateT.RestartWhenCreated, navigated.State);
                 WellavexEnvironment.DestroySession("S:3");
                 Assert.Equal(WellavexSession.StateT.StartingAndSoonDestroyed, destroyed.State);
-                first.Gate.Set();
+                first.ReleaseEventThread();
 
                 Shell.WaitFor(() => navigated.Has("RequestEnded SU01"), "the restart");
                 Shell.WaitFor(() => destroyed.Has("SessionDestroyed"), "the destroy");

@@ -182,16 +182,26 @@ namespace WellavexCom.Tests
             Events.Enqueue("SessionCreatedFailed " + (int)hr);
         }
 
+        private ManualResetEventSlim _gate;
+
         /// <summary>
-        /// While set and closed, the end of a request holds the component's event thread.
+        /// Runs one more request, whose end holds the component's event thread until
+        /// ReleaseEventThread: events that follow wait, commands go on.
         /// </summary>
-        public ManualResetEventSlim Gate;
+        public void HoldEventThread(WellavexUrl url)
+        {
+            _gate = new ManualResetEventSlim(false);
+            WellavexEnvironment.NavigateTo(SessionId, url.Clone("SE38"));
+            Shell.WaitFor(() => Has("RequestEnded SE38"), "the event thread to be held");
+        }
+
+        public void ReleaseEventThread() => _gate.Set();
 
         public override void OnEventRequestEnded(string sessionId, IWellavexEvent msg)
         {
             base.OnEventRequestEnded(sessionId, msg);
             Events.Enqueue("RequestEnded " + CurrentTransaction);
-            Gate?.Wait();
+            _gate?.Wait();
         }
 
         private void Record(string name, IWellavexEvent msg, params string[] parameters)

@@ -43,10 +43,7 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                var session = new RecordingSession("ABC:1");
-                await WellavexEnvironment.CreateSession(shell.Parameters(Url, shell.Form), session, null);
-
-                Shell.WaitFor(() => session.Has("RequestEnded VA01"), "the session's first transaction");
+                var session = await shell.Open("ABC:1", Url);
                 Assert.Contains("SessionCreated ABC:1", session.Events);
                 Assert.Equal(WellavexSession.StateT.SessionCreated, session.State);
                 Assert.Contains("CreateWrapper", shell.Calls);
@@ -78,9 +75,7 @@ namespace WellavexCom.Tests
         public async Task DoShutdownEndsTheGuiProgramAndTellsTheSessions()
         {
             var shell = await Shell.Start();
-            var session = new RecordingSession("ABC:3");
-            await WellavexEnvironment.CreateSession(shell.Parameters(Url, shell.Form), session, null);
-            Shell.WaitFor(() => session.Has("RequestEnded VA01"), "the session");
+            var session = await shell.Open("ABC:3", Url);
             var process = WellavexEnvironment.WellavexProcess;
 
             WellavexEnvironment.INSTANCE.DoShutdown("closing");
@@ -97,9 +92,7 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
-                var session = new RecordingSession("ABC:4");
-                await WellavexEnvironment.CreateSession(shell.Parameters(Url, shell.Form), session, null);
-                Shell.WaitFor(() => session.Has("RequestEnded VA01"), "the session");
+                var session = await shell.Open("ABC:4", Url);
 
                 WellavexEnvironment.SendOkCode("ABC:4", "/nex");
 

@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using com.sap.nw.nwbc.util.trace.ambit;
 
 namespace com.sap.nw.nwbc.util.trace
 {
@@ -58,15 +59,11 @@ namespace com.sap.nw.nwbc.util.trace
     /// </summary>
     public static class Log
     {
-        public static void Debug(params object[] pieces) { LogInfrastructure.Write("WellaVex", TraceLevels.Debug, pieces); }
-        public static void Verbose(params object[] pieces) { LogInfrastructure.Write("WellaVex", TraceLevels.Verbose, pieces); }
-        public static void Warn(params object[] pieces) { LogInfrastructure.Write("WellaVex", TraceLevels.Warning, pieces); }
-        public static void Error(params object[] pieces) { LogInfrastructure.Write("WellaVex", TraceLevels.Error, pieces); }
-
-        public static void LogException(Exception e, string context = null)
-        {
-            Error(context, context != null ? ": " : null, e);
-        }
+        public static void Debug(params object[] pieces) { Log<Ambits.WellaVex>.Debug(pieces); }
+        public static void Verbose(params object[] pieces) { Log<Ambits.WellaVex>.Verbose(pieces); }
+        public static void Warn(params object[] pieces) { Log<Ambits.WellaVex>.Warn(pieces); }
+        public static void Error(params object[] pieces) { Log<Ambits.WellaVex>.Error(pieces); }
+        public static void LogException(Exception e, string context = null) { Log<Ambits.WellaVex>.LogException(e, context); }
     }
 
     /// <summary>
