@@ -859,6 +859,9 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
                             // Sent before the call
                             sl.OnEventInvokeLSAPI(sessionId, msg);
                             break;
+                        case "BackKeysEnded":
+                            sl.OnEventBackKeysEnded(sessionId, msg);
+                            break;
                         case "ModalDeActivated":
                             sl.OnEventModalDeActivated(sessionId, msg);
                             break;

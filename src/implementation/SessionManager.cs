@@ -280,9 +280,11 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
                 var runningSessions = _sessionLists.GetAllRunningSessions();
                 if (runningSessions.Count > 0)
                 {
-                    // By default the first running session is the source. The current tab's
-                    // session is preferred when it is among the running ones.
-                    var oldSession = runningSessions[0];
+                    // By default the first running session of the URL's system is the source, or
+                    // the first running one when that system has none. The current tab's session
+                    // is preferred when it is among the running ones.
+                    var systemSessions = _sessionLists.GetAllRunningSessionsForSystem(p.Url);
+                    var oldSession = systemSessions.Count > 0 ? systemSessions[0] : runningSessions[0];
                     if (p.SessionIdOfCurrentTab.IsSet())
                     {
                         foreach (var wellavexSession in runningSessions)
@@ -553,7 +555,7 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
                 // to run again.
                 if (!_cacheDestroyed)
                 {
-                    List<WellavexSession> cachedSessions = _sessionLists.GetCachedSessions();
+                    List<WellavexSession> cachedSessions = new List<WellavexSession>(_sessionLists.GetCachedSessions());
                     foreach (var session in cachedSessions)
                     {
                         Log<Ambits.WellaVex>.Debug("Destroying cached WELLAVEX session " + session);

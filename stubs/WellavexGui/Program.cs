@@ -64,6 +64,11 @@ namespace WellavexGui
         /// </summary>
         [ThreadStatic] private static List<Action> _raisedByCommand;
 
+        /// <summary>
+        /// Set by DestroySession until the component has answered its SessionDestroyed.
+        /// </summary>
+        private static ManualResetEventSlim _teardown;
+
         private static int Main(string[] args)
         {
             if (args.Length == 1 && args[0] == "-install")
@@ -267,7 +272,11 @@ namespace WellavexGui
             s.Window = CreateWindow(parent);
             Raise("SessionCreated", answer =>
             {
-                answer.TryGetValue("ID", out s.Id);
+                lock (Sessions)
+                {
+                    answer.TryGetValue("ID", out s.Id);
+                    Monitor.PulseAll(Sessions);
+                }
                 Request(s, "S000");
                 if (!string.IsNullOrEmpty(transaction) && transaction != "S000")
                 {
@@ -298,6 +307,8 @@ namespace WellavexGui
                         Pending.Add(send);
                     }
                     _raisedByCommand = null;
+                    _teardown?.Wait(TimeSpan.FromSeconds(10));
+                    _teardown = null;
                     if (_ending)
                     {
                         Pending.CompleteAdding();
@@ -323,7 +334,13 @@ namespace WellavexGui
             p.TryGetValue(name, out string id);
             lock (Sessions)
             {
-                return Sessions.FirstOrDefault(s => s.Id != null && s.Id == id);
+                // an ID comes with the answer to its SessionCreated, which can still be on its way
+                Session found;
+                while ((found = Sessions.FirstOrDefault(s => s.Id != null && s.Id == id)) == null && Sessions.Any(s => s.Id == null)
+                    && Monitor.Wait(Sessions, 2000))
+                {
+                }
+                return found;
             }
         }
 
@@ -399,7 +416,9 @@ namespace WellavexGui
                         lock (Sessions) Sessions.Remove(s);
                         X11.XDestroyWindow(_display, s.Window);
                         X11.XFlush(_display);
-                        RaiseFor(s, "SessionDestroyed", P("hr", 0));
+                        // the teardown is reported before the next command is read
+                        var teardown = _teardown = new ManualResetEventSlim();
+                        Raise("SessionDestroyed", _ => teardown.Set(), P("ID", s.Id), P("hr", 0));
                     }
                     break;
                 case "GetSessionInfos":
@@ -513,15 +532,17 @@ namespace WellavexGui
 
         /// <summary>
         /// F12 closes a popup; otherwise the back keys (F3, F12, Shift+F3) leave the transaction
-        /// for the start screen.
+        /// for the start screen, and BackKeysEnded follows when they were all that was sent.
         /// </summary>
         private static void Keys(Session s, Dictionary<string, string> p)
         {
             int.TryParse(Get(p, "noOfKeys"), out int count);
             string transaction = s.Transaction;
+            bool backKeysOnly = count > 0;
             for (int i = 0; i < count; i++)
             {
                 string key = Get(p, "keyCode#" + i);
+                backKeysOnly &= key == "15" || key == "3" || key == "12";
                 if (s.Hotkeys.TryGetValue(key, out string description))
                 {
                     RaiseFor(s, "SubscribedHotkeyPressed", P("keyCode", key), P("description", description));
@@ -542,6 +563,10 @@ namespace WellavexGui
                 }
             }
             Request(s, transaction);
+            if (backKeysOnly)
+            {
+                RaiseFor(s, "BackKeysEnded");
+            }
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using com.sap.nw.nwbc.model.runtime;
+using com.sap.nw.nwbc.settings;
 using com.sap.nw.nwbc.wellavex_com.api;
 using com.sap.nw.nwbc.wellavex_com.implementation;
 using com.sap.nw.nwbc.util.exctractor;
@@ -119,6 +120,10 @@ namespace WellavexCom.Tests
                 var session = await shell.Open("C:1", Url);
                 Assert.True(WellavexEnvironment.NotifyAppearanceSettingsChanged());
                 Assert.Contains(shell.Commands, c => c.StartsWith("AppearanceSettingChanged") && c.Contains("fontSize=100"));
+
+                WellavexEnvironment.CurrentAccSettings = () => new AccSettings { Theme = "bluecrystal", FontSize = 100, IsAccMode = true };
+                Assert.True(WellavexEnvironment.NotifyAppearanceSettingsChanged());
+                Assert.Contains(shell.Commands, c => c.StartsWith("AppearanceSettingChanged") && c.Contains("theme=bluecrystal") && c.Contains("accessibilityMode=0"));
 
                 WellavexEnvironment.ChangeInsertMode("C:1", true);
 

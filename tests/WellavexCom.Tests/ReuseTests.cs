@@ -76,6 +76,24 @@ namespace WellavexCom.Tests
         }
 
         [Fact]
+        public async Task DestroyingTheCacheDestroysEveryCachedSession()
+        {
+            using (var shell = await Shell.Start())
+            {
+                foreach (var client in new[] { "100", "200", "300", "400" })
+                {
+                    await shell.Open("R:" + client, Url.Replace("sap-client=100", "sap-client=" + client));
+                    Assert.True(WellavexEnvironment.AddSessionToCacheIfNecessary("R:" + client));
+                }
+
+                WellavexEnvironment.DestroyCachedSessions();
+
+                Shell.WaitFor(() => shell.Calls.Count(c => c == "DisposeWrapper") == 4, "every cached session's destroy");
+                Assert.Equal(4, shell.Commands.Count(c => c.StartsWith("DestroySession")));
+            }
+        }
+
+        [Fact]
         public async Task SessionsOfOneConnectionAreCounted()
         {
             using (var shell = await Shell.Start())
@@ -124,6 +142,7 @@ namespace WellavexCom.Tests
         {
             using (var shell = await Shell.Start())
             {
+                await shell.Open("R:0", Url.Replace("ABC", "XYZ"));
                 var busy = await shell.Open("R:1", Url);
                 WellavexEnvironment.NavigateTo("R:1", To("WAIT"));
                 Shell.WaitFor(() => busy.IsBusy, "the long request");
@@ -136,6 +155,7 @@ namespace WellavexCom.Tests
 
                 Shell.WaitFor(() => session.Has("RequestEnded VA02"), "the navigation");
                 Assert.Equal(2, session.SessionNumber);
+                Assert.Equal("ABC", session.CurrentSystemID);
                 Assert.False(WellavexEnvironment.NeedToStartTransaction("R:2"));
             }
         }

@@ -130,6 +130,7 @@ namespace WellavexCom.Tests
                 Assert.True(WellavexEnvironment.SendBackKeys("S:1"));
                 Assert.Equal(WellavexSession.StateT.BackKeysSent, session.State);
                 Shell.WaitFor(() => session.Events.Count(e => e == "RequestEnded S000") == 2, "the start screen again");
+                Shell.WaitFor(() => session.Has("BackKeysEnded"), "the end of the back keys");
                 Assert.Contains("FKeySent 15", session.Events);
                 Assert.False(WellavexEnvironment.SendBackKeys("unknown"));
             }

@@ -228,6 +228,7 @@ namespace WellavexCom.Tests
 
         public override void OnEventFKeySent(string sessionId, IWellavexEvent msg) { base.OnEventFKeySent(sessionId, msg); Record("FKeySent", msg, "keyCode"); }
         public override void OnEventTabOut(string sessionId, IWellavexEvent msg) { base.OnEventTabOut(sessionId, msg); Record("TabOut", msg, "forward"); }
+        public override void OnEventBackKeysEnded(string sessionId, IWellavexEvent msg) { base.OnEventBackKeysEnded(sessionId, msg); Record("BackKeysEnded", msg); }
         public override void OnEventModalDeActivated(string sessionId, IWellavexEvent msg) { base.OnEventModalDeActivated(sessionId, msg); Record("ModalDeActivated", msg); }
         public override void OnEventSetForegroundWindow(string sessionId, IWellavexEvent msg) { base.OnEventSetForegroundWindow(sessionId, msg); Record("SetForegroundWindow", msg); }
         public override void OnEventUpdateSessionMessage(string sessionId, IWellavexEvent msg) { base.OnEventUpdateSessionMessage(sessionId, msg); Record("UpdateSessionMessage", msg, "Message"); }

@@ -56,7 +56,7 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation.WellavexPipes
           var nwbcTheme = WellavexUrl.ThemeFromString(acc.Theme);
           var theme     = WellavexUrl.ThemeToString(nwbcTheme);
 
-          accMode  = theme.Equals("corbu") || theme.Equals("BlueCrystal");
+          accMode  = theme.Equals("corbu") || theme.Equals("bluecrystal");
 
           commandText += "\t   <WELLAVEX:param name=\"theme\">";
           commandText += EncodingTools.EncodeForXml(theme);

@@ -92,7 +92,7 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation.WellavexPipes
 
       // The accessibility mode flag is suppressed for these two themes, so accessibilityMode is
       // sent as 1 only when the setting is on and neither theme is active.
-      var accMode = theme.Equals("corbu") || theme.Equals("BlueCrystal");
+      var accMode = theme.Equals("corbu") || theme.Equals("bluecrystal");
 
       var rtlMode = EncodingTools.EncodeForXml(acc.IsRtl);
       if (connSettings.IsGuiConnection) {

@@ -34,9 +34,9 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation.WellavexPipes
                 _strTheme = "";
             }
 
-            bool isClassicThemes = _strTheme.Equals("corbu") || _strTheme.Equals("BlueCrystal");
+            bool isClassicThemes = _strTheme.Equals("corbu") || _strTheme.Equals("bluecrystal");
             // Accessibility mode is only sent as On when it is enabled and the theme is neither
-            // "corbu" nor "BlueCrystal".
+            // "corbu" nor "bluecrystal".
             InitCommand.AccessibilityMode accessibilityMode = accSettings.IsAccMode && !isClassicThemes ? InitCommand.AccessibilityMode.On : InitCommand.AccessibilityMode.Off;
 
             strXml += g_XMLHeader;

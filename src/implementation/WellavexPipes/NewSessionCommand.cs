@@ -70,7 +70,7 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation.WellavexPipes
 
         // With the GUI theme kept, theme stays empty, so accessibility mode is decided by the
         // setting alone.
-        bool accMode = theme.Equals("corbu") || theme.Equals("BlueCrystal");
+        bool accMode = theme.Equals("corbu") || theme.Equals("bluecrystal");
 
         // Same scaling and 190 cap as the appearance command, e.g. 120 at zoom 200 gives 240, sent
         // as 190.

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Security;
@@ -143,7 +144,10 @@ namespace com.sap.nw.nwbc.util.exctractor
         public static object RunScript(object session, string text, out object executionInfo, bool promptUser, bool executeAsFunction, object parameters)
         {
             var args = new object[] { text, null, promptUser, executeAsFunction, parameters };
-            var result = Invoke(session, "RunScript", args);
+            // a by-reference argument of a late-bound COM call is written back only when marked
+            var executionInfoByRef = new ParameterModifier(args.Length);
+            executionInfoByRef[1] = true;
+            var result = Call(session, "RunScript", BindingFlags.InvokeMethod, args, new[] { executionInfoByRef });
             executionInfo = args[1];
             return result;
         }
@@ -195,12 +199,29 @@ namespace com.sap.nw.nwbc.util.exctractor
 
         private static object Get(object target, string property)
         {
-            return target.GetType().InvokeMember(property, BindingFlags.GetProperty, null, target, null);
+            return Call(target, property, BindingFlags.GetProperty, null, null);
         }
 
         private static object Invoke(object target, string method, params object[] args)
         {
-            return target.GetType().InvokeMember(method, BindingFlags.InvokeMethod, null, target, args);
+            return Call(target, method, BindingFlags.InvokeMethod, args, null);
+        }
+
+        /// <summary>
+        /// A late-bound call that throws what the called member threw (such as a COMException),
+        /// not the TargetInvocationException around it.
+        /// </summary>
+        private static object Call(object target, string name, BindingFlags flags, object[] args, ParameterModifier[] modifiers)
+        {
+            try
+            {
+                return target.GetType().InvokeMember(name, flags, null, target, args, modifiers, null, null);
+            }
+            catch (TargetInvocationException ex) when (ex.InnerException != null)
+            {
+                ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+                throw;
+            }
         }
     }
 }
