@@ -542,7 +542,8 @@ namespace WellavexGui
             for (int i = 0; i < count; i++)
             {
                 string key = Get(p, "keyCode#" + i);
-                backKeysOnly &= key == "15" || key == "3" || key == "12";
+                bool backKey = key == "3" || key == "12" || key == "15";
+                backKeysOnly &= backKey;
                 if (s.Hotkeys.TryGetValue(key, out string description))
                 {
                     RaiseFor(s, "SubscribedHotkeyPressed", P("keyCode", key), P("description", description));
@@ -557,7 +558,7 @@ namespace WellavexGui
                     RaiseFor(s, "ModalDeActivated", P("hwndModal", 0));
                     RaiseFor(s, "SetForegroundWindow", P("hwnd", s.Window));
                 }
-                else if (key == "3" || key == "12" || key == "15")
+                else if (backKey)
                 {
                     transaction = "S000";
                 }
