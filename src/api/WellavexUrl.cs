@@ -155,11 +155,11 @@ namespace com.sap.nw.nwbc.wellavex_com.api
             {
                 theTheme = Theme.HCB;
             }
-            else if (string.Compare(strTheme, "bluecrystal", true) == 0)
+            else if (string.Compare(strTheme, "bluecrystal", true) == 0 || string.Compare(strTheme, "sap_bluecrystal", true) == 0)
             {
                 theTheme = Theme.BlueCrystal;
             }
-            else if (string.Compare(strTheme, "belize", true) == 0)
+            else if (string.Compare(strTheme, "belize", true) == 0 || string.Compare(strTheme, "sap_belize", true) == 0)
             {
                 theTheme = Theme.Belize;
             }
@@ -167,17 +167,17 @@ namespace com.sap.nw.nwbc.wellavex_com.api
                 theTheme = Theme.BelizeHcb;
             else if (string.Compare(strTheme, "sap_belize_hcw", true) == 0)
                 theTheme = Theme.BelizeHcw;
-            else if (string.Compare(strTheme, "quartz", true) == 0)
+            else if (string.Compare(strTheme, "quartz", true) == 0 || string.Compare(strTheme, "sap_fiori_3", true) == 0)
                 theTheme = Theme.QuartzLight;
-            else if (string.Compare(strTheme, "quartz_dark", true) == 0)
+            else if (string.Compare(strTheme, "quartz_dark", true) == 0 || string.Compare(strTheme, "sap_fiori_3_dark", true) == 0)
                 theTheme = Theme.QuartzDark;
-            else if (string.Compare(strTheme, "sap_fiori_hcb", true) == 0)
+            else if (string.Compare(strTheme, "sap_fiori_hcb", true) == 0 || string.Compare(strTheme, "sap_fiori3_hcb", true) == 0)
                 theTheme = Theme.FioriHCB;
-            else if (string.Compare(strTheme, "sap_fiori_hcw", true) == 0)
+            else if (string.Compare(strTheme, "sap_fiori_hcw", true) == 0 || string.Compare(strTheme, "sap_fiori3_hcw", true) == 0)
                 theTheme = Theme.FioriHCW;
-            else if (string.Compare(strTheme, "horizon_dark", true) == 0)
+            else if (string.Compare(strTheme, "horizon_dark", true) == 0 || string.Compare(strTheme, "sap_horizon_dark", true) == 0)
                 theTheme = Theme.HorizonDark;
-            else if (string.Compare(strTheme, "horizon", true) == 0)
+            else if (string.Compare(strTheme, "horizon", true) == 0 || string.Compare(strTheme, "sap_horizon", true) == 0)
                 theTheme = Theme.Horizon;
 
             return theTheme;
@@ -332,7 +332,7 @@ namespace com.sap.nw.nwbc.wellavex_com.api
 
             if (param.IsSet()) turl += "?" + param;
 
-            this._url = turl;
+            this._url = PimpedUrl = turl;
         }
 
         /// <summary>

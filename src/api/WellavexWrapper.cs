@@ -222,6 +222,7 @@ namespace com.sap.nw.nwbc.wellavex_com.api
         /// </summary>
         protected override void OnResize(EventArgs e)
         {
+            base.OnResize(e);
             if (!IsDisposed)
                 ResizeChildren();
         }

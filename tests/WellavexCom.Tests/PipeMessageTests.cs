@@ -64,7 +64,7 @@ namespace WellavexCom.Tests
             Assert.True(GuiScreenState.Get(GuiScreen.GOS, "", "SAPLSGOSDS", 1, true));
             Assert.False(GuiScreenState.Get(GuiScreen.GOS, "", "SAPLSGOSDS", 1, false));
             Assert.False(GuiScreenState.Get(GuiScreen.Rabax, "VA01", "SAPMSSY0", 120, false));
-            Assert.False(GuiScreenState.Get(GuiScreen.Login, "S000", "SAPMSYST", 20, false));
+            Assert.True(GuiScreenState.Get(GuiScreen.Login, "S000", "SAPMSYST", 20, false));
         }
     }
 }

@@ -190,9 +190,12 @@ namespace WellavexCom.Tests
             {
                 var session = await shell.Open("S:1", Url);
                 var child = session.MainFrameWindowHandle;
+                bool resized = false;
+                session.Wrapper.Resize += (sender, e) => resized = true;
 
                 session.Wrapper.Size = new Size(500, 300);
 
+                Assert.True(resized);
                 Assert.Equal(500, Native.GetWindowRect(child).Width);
                 Assert.Equal(300, Native.GetWindowRect(child).Height);
             }

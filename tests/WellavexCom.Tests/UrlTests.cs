@@ -65,6 +65,12 @@ namespace WellavexCom.Tests
             Assert.Equal("DE", parsed.Language);
             Assert.Equal("USER1", parsed.User);
             Assert.Equal(WellavexUrl.Theme.BelizeHcw, parsed.ThemeName);
+            Assert.Equal(built.Url, built.PimpedUrl);
+            foreach (var theme in new[] { WellavexUrl.Theme.BlueCrystal, WellavexUrl.Theme.Belize, WellavexUrl.Theme.QuartzLight, WellavexUrl.Theme.QuartzDark,
+                WellavexUrl.Theme.FioriHCB, WellavexUrl.Theme.FioriHCW, WellavexUrl.Theme.Horizon, WellavexUrl.Theme.HorizonDark })
+            {
+                Assert.Equal(theme, new WellavexUrl(new WellavexUrl("https", "h", null, null, null, null, null, "QA1", "3200", "SU01", null, theme).Url).ThemeName);
+            }
         }
 
         [Fact]

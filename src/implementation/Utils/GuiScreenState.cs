@@ -23,6 +23,9 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation.Utils
                   { GuiScreen.Rabax, (transaction, program, screenNo, isModal) => (transaction == "S000" || transaction == "") &&
                                                                                   program == "SAPMSSY0" && 
                                                                                   screenNo == 120 },
+                  { GuiScreen.Login, (transaction, program, screenNo, isModal) => (transaction == "S000" || transaction == "") &&
+                                                                                  program == "SAPMSYST" && 
+                                                                                  screenNo == 20 },
                   { GuiScreen.RemoteLogin, (transaction, program, screenNo, isModal) => (transaction == "S000" || transaction == "") &&
                                                                                         program == "SAPMSYST" && 
                                                                                         screenNo == 29 },
