@@ -178,10 +178,10 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
                 RuntimeUtil.GetWellaVexVersion(out int compVersion, out int compLevel);
 
                 var args = "";
-                // The token-based command line is used when compVersion is above 7200 or compLevel
-                // is 9 or higher, at any version. For example, 7200 with level 9 uses
-                // "-pipe/-token", while 7200 with level 8 passes only the pipe name.
-                if ((compVersion > 7200) || (compLevel >= 9))
+                // The token-based command line is used when compVersion is above 7200, or is 7200
+                // with compLevel 9 or higher. For example, 7200 with level 9 uses "-pipe/-token",
+                // while 7200 with level 8 passes only the pipe name.
+                if ((compVersion > 7200) || (compVersion == 7200 && compLevel >= 9))
                 {
                     // The fresh GUID token is stored on the event pipe server before the process
                     // starts, so it is already in place when the started client connects with it.
@@ -1136,18 +1136,17 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
 							// A reconnect, where the ID is already set, always keeps foreground
 							// behaviour.
 							var bringSessionToForeground = true;
+							if (encodedParamMap == null)
+							{
+								// The map is created here; without this neither the ID nor the
+								// foreground flag could be sent back.
+								encodedParamMap = new EncodedParameterMap();
+							}
 							// An empty session ID means a new session rather than a reconnect. The
 							// ID is generated here and returned to the GUI server in the answer
 							// under "ID".
 							if (!msg.SessionId.IsSet())
 							{
-								if (encodedParamMap == null)
-								{
-									// The map is created only when needed; without this the ID
-									// could not be sent back.
-									encodedParamMap = new EncodedParameterMap();
-								}
-
 								msg.GetValue("hwndMainFrame", out IntPtr hWnd);
 								// CreateNewSessionId may hand back a null listener, in which case
 								// nothing is registered.
@@ -1184,7 +1183,7 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
 							var sessionId = msg.SessionId ?? "";
 							// Only an existing, non-null listener may fill the answer map for
 							// "InvokeLSAPI".
-							if (_dictSession2Listener.TryGetValue(sessionId, out var listener) && (listener != null))
+							if ((_dictSession2Listener != null) && _dictSession2Listener.TryGetValue(sessionId, out var listener) && (listener != null))
 							{
 								listener.OnEventInvokeLSAPI_Answer(msg, ref encodedParamMap);
 							}

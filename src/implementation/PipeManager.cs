@@ -159,7 +159,7 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
             // Newer GUI versions get the pipe name plus a fresh GUID token as named arguments.
             // Older ones get only the bare pipe name, and the token is cleared so no earlier token
             // is still checked.
-            if (major > 7200 || minor >= 9)
+            if (major > 7200 || (major == 7200 && minor >= 9))
             {
                 _eventPipeServer.WellavexStartToken = Guid.NewGuid().ToString().AsSecureString();
                 cmdLine = " -pipe \"" + _eventPipeServer.Name + "\" -token \"" + _eventPipeServer.WellavexStartToken.AsString() + "\"";
@@ -948,15 +948,15 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
                         hr = (HRESULT.T)hrValue;
                     }
                     var setForegroundWindow = true;
+                    if (encodedParamMap == null)
+                    {
+                        encodedParamMap = new EncodedParameterMap();
+                    }
                     // An empty session ID means the GUI opened a session this side did not ask
                     // for. A session this side started already has its ID and skips this block.
                     if (!msg.SessionId.IsSet())
                     {
                         // Wellavex process got "SessionCreated" event whithout a handle
-                        if (encodedParamMap == null)
-                        {
-                            encodedParamMap = new EncodedParameterMap();
-                        }
                         // .Net UI threads must be created before the call otherwise we get
                         // gui update errors in the CsNUnit.Extensions tests
                         // (tried changing the threading mode in the test ctor, but the problem persists)
@@ -1007,9 +1007,7 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
                     // Handle unblocking
                     var sessionId = msg.SessionId ?? "";
                     ISessionListener sl;
-                    // If no session listener was ever added, _dictSession2Listener is still null
-                    // at this point.
-                    if (!_dictSession2Listener.TryGetValue(sessionId, out sl))
+                    if (_dictSession2Listener == null || !_dictSession2Listener.TryGetValue(sessionId, out sl))
                     {
                         return;
                         // we are definitly not interested - there is no listener

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using com.sap.nw.nwbc.util.trace;
 using com.sap.nw.nwbc.util.trace.ambit;
 
@@ -57,9 +58,9 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation.NamedPipes
             {
                 int pos1 = content.IndexOf('>', pos);
                 int pos2 = content.IndexOf('<', pos1);
-                if (pos1 >= 0)
+                if (pos1 >= 0 && pos2 - pos1 > 40)
                 {
-                    // Keeps only the first 19 and last 20 characters of the long test string so
+                    // Keeps only the first 19 and last 20 characters of a long test string so
                     // the trace stays short.
                     content = content.Substring(0, pos1 + 20) + "..." + content.Substring(pos2 - 20);
                 }
@@ -71,12 +72,12 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation.NamedPipes
 
 
         /// <summary>
-        /// Logs the whole buffer without masking credentials.
+        /// Logs the whole buffer with the cookie and password values masked.
         /// </summary>
         protected void TraceError(string prefix)
         {
             byte[] buffer = ToArray();
-            string content = Encoding.Unicode.GetString(buffer);
+            string content = Regex.Replace(Encoding.Unicode.GetString(buffer), "(name=\"(cookie|password)\"[^>]*>)[^<]*", "$1*****");
             Log.Error(prefix + "[", this.Length, " bytes]:");
             Log.Error("------");
             Log.Error(content);

@@ -127,22 +127,14 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation.WellavexPipes
         public event api.EventResceivedHandler EventReceivedHandler;
         private void FireEventReceived(api.IWellavexEvent msg)
         {
-            // The handler is read twice, so a subscriber removed in between can cause a
-            // NullReferenceException.
-            if (EventReceivedHandler != null)
-            {
-                EventReceivedHandler(msg);
-            }
+            EventReceivedHandler?.Invoke(msg);
         }
 
         public event api.EventAnsweredHandler EventAnsweredHandler;
 
         private void FireEventAnswered(api.IWellavexEvent msg, ref api.EncodedParameterMap encodedParamMap)
         {
-            if (EventAnsweredHandler != null)
-            {
-                EventAnsweredHandler(msg, ref encodedParamMap);
-            }
+            EventAnsweredHandler?.Invoke(msg, ref encodedParamMap);
         }
 
         NamedPipes.PipeAnswer GetDefaultAnswer(api.IWellavexEvent ievent)
