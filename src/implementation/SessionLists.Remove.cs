@@ -72,7 +72,7 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
         internal List<WellavexSession> GetCachedSessions()
         {
             // These getters return the live internal lists, not copies, so callers that enumerate
-            // them share the same lock-free access as the unlocked loops here.
+            // them do so without the lists' locks.
             return _cachedSessions;
         }
 
@@ -103,18 +103,19 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
             if (hwndMainFrame != IntPtr.Zero)
             {
                 WellavexSession session = null;
-                // Unlike the other lookups, this loop and the Remove below run without locking
-                // _runningSessions. If nothing matches, Remove(null) just returns false and null
-                // is returned.
-                foreach (var sess in _runningSessions)
+                // If nothing matches, Remove(null) just returns false and null is returned.
+                lock (_runningSessions)
                 {
-                    if (sess.MainFrameWindowHandle == hwndMainFrame)
+                    foreach (var sess in _runningSessions)
                     {
-                        session = sess;
-                        break;
+                        if (sess.MainFrameWindowHandle == hwndMainFrame)
+                        {
+                            session = sess;
+                            break;
+                        }
                     }
+                    _runningSessions.Remove(session);
                 }
-                _runningSessions.Remove(session);
                 return session;
             }
             return null;
@@ -178,9 +179,10 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
                     // in the latter case we need to remove the cached session permanently first
                     if (SameHostAndClient(session, host, client)) 
                     {
-                        // The last compatible entry in the list wins, because the loop does not
-                        // break on a match.
-                        if (SameAppearance(session as CachedWellavexSession, accSettings))
+                        // The last compatible entry in the list wins, unless an earlier one already
+                        // belongs to the requested user.
+                        if (SameAppearance(session as CachedWellavexSession, accSettings) &&
+                            !(result != null && user.IsSet() && user.Equals(result.CurrentUser, StringComparison.CurrentCultureIgnoreCase)))
                         {
                             result = session as CachedWellavexSession;
                         }
@@ -451,12 +453,10 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
                         }
                     }
                 }
-            }
-            // Removal happens after the lock is released, so another thread could change the list
-            // between the match and the Remove call.
-            if(result != null && bRemove)
-            {
-                list.Remove(result);
+                if(result != null && bRemove)
+                {
+                    list.Remove(result);
+                }
             }
 
             return result;
@@ -470,22 +470,26 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
         {
             var resultList = new List<WellavexSession>();
             if (url == null) return resultList;
-            foreach (var wellaVexSession in _runningSessions)
+            lock (_runningSessions)
             {
-                if (url.SystemId.IsSet())
+                foreach (var wellaVexSession in _runningSessions)
                 {
-                    if (wellaVexSession.CurrentSystemID == url.SystemId)
+                    if (url.SystemId.IsSet())
                     {
-                        resultList.Add(wellaVexSession);
+                        if (wellaVexSession.CurrentSystemID == url.SystemId)
+                        {
+                            resultList.Add(wellaVexSession);
+                        }
                     }
-                }
-                else if(url.Host.IsSet())
-                {
-                    // Without a system id, the match is a substring test: the session's system id
-                    // only has to occur somewhere in the URL host, ignoring case.
-                    if (url.Host.ToLower().Contains(wellaVexSession.CurrentSystemID.ToLower()))
+                    else if(url.Host.IsSet())
                     {
-                        resultList.Add(wellaVexSession);
+                        // Without a system id, the match is a substring test: the session's system id
+                        // only has to occur somewhere in the URL host, ignoring case. A session that has
+                        // no system id yet doesn't match.
+                        if (wellaVexSession.CurrentSystemID.IsSet() && url.Host.ToLower().Contains(wellaVexSession.CurrentSystemID.ToLower()))
+                        {
+                            resultList.Add(wellaVexSession);
+                        }
                     }
                 }
             }
@@ -545,31 +549,34 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
                 }
 
                 Log.Verbose(@"SystemId=" + systemId + @"; Client=" + client + @"; Language=" + language + @"; User=" + user);
-                foreach (var runningSession in _runningSessions)
+                lock (_runningSessions)
                 {
-                    if (runningSession == null)
+                    foreach (var runningSession in _runningSessions)
                     {
-                        Log.Verbose(@"Running session list contains an invalid session => skip");
-                        continue;
-                    }
-                    Log.Verbose(@"Check the following session: " + runningSession.SessionId);
-                    // IsEqualOnlyIfSet on the user presumably lets an unset requested user match
-                    // any session user; the first matching running session decides the result.
-                    if (runningSession.CurrentSystemID != null && runningSession.CurrentSystemID.Equals(systemId, StringComparison.InvariantCultureIgnoreCase) &&
-                        runningSession.CurrentClient != null && runningSession.CurrentClient.Equals(client, StringComparison.InvariantCultureIgnoreCase) &&
-                        runningSession.CurrentLanguage != null && runningSession.CurrentLanguage.Equals(language, StringComparison.InvariantCultureIgnoreCase) &&
-                        runningSession.CurrentUser != null && runningSession.CurrentUser.IsEqualOnlyIfSet(user))
-                    {
-                        Log.Verbose(@"Found running session with almost the same parameters to reuse => " + runningSession.SessionId);
-                        // now we check for snc != null which is a new signal which tell us to ignore the user as well ...
-                        if (sessionParameter.rfcDetails != null && sessionParameter.rfcDetails.IsSnc && !user.IsSet())
+                        if (runningSession == null)
                         {
-                            // look for the currentUser and set it as user => we can reuse the session ... so SNC
-                            Log.Verbose("SNC is activated => it is possible to reuse connection with user " + runningSession.CurrentUser);
-                            sessionParameter.User = runningSession.CurrentUser;
+                            Log.Verbose(@"Running session list contains an invalid session => skip");
+                            continue;
                         }
-                        footprint.SetResult(true);
-                        return true;
+                        Log.Verbose(@"Check the following session: " + runningSession.SessionId);
+                        // IsEqualOnlyIfSet on the user presumably lets an unset requested user match
+                        // any session user; the first matching running session decides the result.
+                        if (runningSession.CurrentSystemID != null && runningSession.CurrentSystemID.Equals(systemId, StringComparison.InvariantCultureIgnoreCase) &&
+                            runningSession.CurrentClient != null && runningSession.CurrentClient.Equals(client, StringComparison.InvariantCultureIgnoreCase) &&
+                            runningSession.CurrentLanguage != null && runningSession.CurrentLanguage.Equals(language, StringComparison.InvariantCultureIgnoreCase) &&
+                            runningSession.CurrentUser != null && runningSession.CurrentUser.IsEqualOnlyIfSet(user))
+                        {
+                            Log.Verbose(@"Found running session with almost the same parameters to reuse => " + runningSession.SessionId);
+                            // now we check for snc != null which is a new signal which tell us to ignore the user as well ...
+                            if (sessionParameter.rfcDetails != null && sessionParameter.rfcDetails.IsSnc && !user.IsSet())
+                            {
+                                // look for the currentUser and set it as user => we can reuse the session ... so SNC
+                                Log.Verbose("SNC is activated => it is possible to reuse connection with user " + runningSession.CurrentUser);
+                                sessionParameter.User = runningSession.CurrentUser;
+                            }
+                            footprint.SetResult(true);
+                            return true;
+                        }
                     }
                 }
                 footprint.SetResult(false);
@@ -588,22 +595,25 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
                 }
 
                 Log.Verbose(@"SystemId=" + systemId + @"; Client=" + client + @"; Language=" + language);
-                foreach (var runningSession in _runningSessions)
+                lock (_runningSessions)
                 {
-                    if (runningSession == null)
+                    foreach (var runningSession in _runningSessions)
                     {
-                        Log.Verbose(@"Running session list contains an invalid session => skip");
-                        continue;
-                    }
-                    Log.Verbose(@"Check the following session: " + runningSession.SessionId);
-                    if (runningSession.CurrentSystemID != null && runningSession.CurrentSystemID.Equals(systemId, StringComparison.InvariantCultureIgnoreCase) &&
-                        runningSession.CurrentClient != null && runningSession.CurrentClient.Equals(client, StringComparison.InvariantCultureIgnoreCase) &&
-                        runningSession.CurrentLanguage != null && runningSession.CurrentLanguage.Equals(language, StringComparison.InvariantCultureIgnoreCase) &&
-                        runningSession.CurrentUser.IsSet())
-                    {
-                        Log.Verbose(@"Found running session with almost the same parameters to reuse, assuming that we can reuse this with the same user => " + runningSession.SessionId);
-                        footprint.SetResult(runningSession.CurrentUser);
-                        return runningSession.CurrentUser;
+                        if (runningSession == null)
+                        {
+                            Log.Verbose(@"Running session list contains an invalid session => skip");
+                            continue;
+                        }
+                        Log.Verbose(@"Check the following session: " + runningSession.SessionId);
+                        if (runningSession.CurrentSystemID != null && runningSession.CurrentSystemID.Equals(systemId, StringComparison.InvariantCultureIgnoreCase) &&
+                            runningSession.CurrentClient != null && runningSession.CurrentClient.Equals(client, StringComparison.InvariantCultureIgnoreCase) &&
+                            runningSession.CurrentLanguage != null && runningSession.CurrentLanguage.Equals(language, StringComparison.InvariantCultureIgnoreCase) &&
+                            runningSession.CurrentUser.IsSet())
+                        {
+                            Log.Verbose(@"Found running session with almost the same parameters to reuse, assuming that we can reuse this with the same user => " + runningSession.SessionId);
+                            footprint.SetResult(runningSession.CurrentUser);
+                            return runningSession.CurrentUser;
+                        }
                     }
                 }
                 // The footprint records an empty string while the method returns null when no
@@ -640,23 +650,26 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
                 }
 
                 Log.Verbose(@"SystemId=" + systemId + @"; Client=" + client + @"; Language=" + language + @"; User=" + user);
-                foreach (var runningSession in _runningSessions)
+                lock (_runningSessions)
                 {
-                    if (runningSession == null)
+                    foreach (var runningSession in _runningSessions)
                     {
-                        Log.Verbose(@"Running session list contains an invalid session => skip");
-                        continue;
-                    }
-                    if (runningSession.CurrentSystemID != null && runningSession.CurrentSystemID.Equals(systemId, StringComparison.InvariantCultureIgnoreCase) &&
-                        runningSession.CurrentClient != null && runningSession.CurrentClient.Equals(client, StringComparison.InvariantCultureIgnoreCase) &&
-                        runningSession.CurrentUser != null && runningSession.CurrentUser.IsEqualOnlyIfSet(user))
-                    {
-                        // Sessions are counted by distinct SessionNumber, so several sessions
-                        // sharing a number count once. Example: session numbers 1, 1 and 2 give a
-                        // count of 2.
-                        if (!testList.Contains(runningSession.SessionNumber))
+                        if (runningSession == null)
                         {
-                            testList.Add(runningSession.SessionNumber);
+                            Log.Verbose(@"Running session list contains an invalid session => skip");
+                            continue;
+                        }
+                        if (runningSession.CurrentSystemID != null && runningSession.CurrentSystemID.Equals(systemId, StringComparison.InvariantCultureIgnoreCase) &&
+                            runningSession.CurrentClient != null && runningSession.CurrentClient.Equals(client, StringComparison.InvariantCultureIgnoreCase) &&
+                            runningSession.CurrentUser != null && runningSession.CurrentUser.IsEqualOnlyIfSet(user))
+                        {
+                            // Sessions are counted by distinct SessionNumber, so several sessions
+                            // sharing a number count once. Example: session numbers 1, 1 and 2 give a
+                            // count of 2.
+                            if (!testList.Contains(runningSession.SessionNumber))
+                            {
+                                testList.Add(runningSession.SessionNumber);
+                            }
                         }
                     }
                 }

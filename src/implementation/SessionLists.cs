@@ -114,10 +114,9 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
 				if (_startingSessions.Count > 1)
 					Log.Debug("WARNING: I might have picked the wrong session for failed WELLAVEX start");
 
-				// Only index 0 is tried. An empty list throws here instead of returning null. With
-				// more than one starting session the pick may be wrong, which is why a warning is
-				// logged first.
-				WellavexSession session = _startingSessions[0];
+				// Only index 0 is tried; an empty list gives null. With more than one starting
+				// session the pick may be wrong, which is why a warning is logged first.
+				WellavexSession session = _startingSessions.Count > 0 ? _startingSessions[0] : null;
 				// The session is removed by its id through a second lookup, re-entering the lock
 				// this thread already holds. Monitor locks are reentrant, so this does not
 				// deadlock.
@@ -136,8 +135,8 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
 					Log.Debug("WARNING: I might have picked the wrong session for failed WELLAVEX start");
 
 				// Same rule as for starting sessions: only the first entry is tried, and an empty
-				// list throws rather than returning null.
-				WellavexSession session = _sessionsToDestroy[0];
+				// list gives null.
+				WellavexSession session = _sessionsToDestroy.Count > 0 ? _sessionsToDestroy[0] : null;
 				return session != null ? FindAndRemoveSessionToDestroy(session.SessionId) : null;
 			}
 		}
@@ -409,12 +408,10 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
 						Log.Debug("WARNING: I might have picked the wrong session for ex-place WELLAVEX window " + hwndMainFrame.ToString("X"));
 					break;
 				}
-			}
-			// Removal happens after the lock is released, so another thread may change the list
-			// between the match and the removal.
-			if (session != null && remove)
-			{
-				list.Remove(session);
+				if (session != null && remove)
+				{
+					list.Remove(session);
+				}
 			}
 
 			return session;
@@ -457,29 +454,31 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
 					}
 				}
 				Log.Verbose("SystemId=" + systemId + "; Client=" + client + "; Language=" + language + "; User=" + user);
-				// The running list is iterated without taking its lock, unlike the find methods.
-				foreach (WellavexSession session in _runningSessions)
+				lock (_runningSessions)
 				{
-					if (session == null)
+					foreach (WellavexSession session in _runningSessions)
 					{
-						Log.Verbose("Running session list contains an invalid session => skip");
-						continue;
-					}
-					Log.Verbose("Check the following session: " + session.SessionId);
-					if (session.CurrentSystemID != null && session.CurrentSystemID.Equals(systemId, StringComparison.InvariantCultureIgnoreCase)
-							&& session.CurrentClient != null && session.CurrentClient.Equals(client, StringComparison.InvariantCultureIgnoreCase)
-							&& session.CurrentLanguage != null && session.CurrentLanguage.Equals(language, StringComparison.InvariantCultureIgnoreCase)
-							&& session.CurrentUser != null && session.CurrentUser.IsEqualOnlyIfSet(user))
-					{
-						Log.Verbose("Found running session with almost the same parameters to reuse => " + session.SessionId);
-						// If the SNC is activated, then the user provided can be empty
-						if (sessionParameter.rfcDetails != null && sessionParameter.rfcDetails.IsSnc && !user.IsSet())
+						if (session == null)
 						{
-							Log.Verbose("SNC is activated => it is possible to reuse connection with user " + session.CurrentUser);
-							sessionParameter.User = session.CurrentUser;
+							Log.Verbose("Running session list contains an invalid session => skip");
+							continue;
 						}
-						footprint.SetResult(true);
-						return true;
+						Log.Verbose("Check the following session: " + session.SessionId);
+						if (session.CurrentSystemID != null && session.CurrentSystemID.Equals(systemId, StringComparison.InvariantCultureIgnoreCase)
+								&& session.CurrentClient != null && session.CurrentClient.Equals(client, StringComparison.InvariantCultureIgnoreCase)
+								&& session.CurrentLanguage != null && session.CurrentLanguage.Equals(language, StringComparison.InvariantCultureIgnoreCase)
+								&& session.CurrentUser != null && session.CurrentUser.IsEqualOnlyIfSet(user))
+						{
+							Log.Verbose("Found running session with almost the same parameters to reuse => " + session.SessionId);
+							// If the SNC is activated, then the user provided can be empty
+							if (sessionParameter.rfcDetails != null && sessionParameter.rfcDetails.IsSnc && !user.IsSet())
+							{
+								Log.Verbose("SNC is activated => it is possible to reuse connection with user " + session.CurrentUser);
+								sessionParameter.User = session.CurrentUser;
+							}
+							footprint.SetResult(true);
+							return true;
+						}
 					}
 				}
 				footprint.SetResult(false);
@@ -498,22 +497,25 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
 					return null;
 				}
 				Log.Verbose("SystemId=" + systemId + "; Client=" + client + "; Language=" + language);
-				foreach (WellavexSession session in _runningSessions)
+				lock (_runningSessions)
 				{
-					if (session == null)
+					foreach (WellavexSession session in _runningSessions)
 					{
-						Log.Verbose("Running session list contains an invalid session => skip");
-						continue;
-					}
-					Log.Verbose("Check the following session: " + session.SessionId);
-					if (session.CurrentSystemID != null && session.CurrentSystemID.Equals(systemId, StringComparison.InvariantCultureIgnoreCase)
-							&& session.CurrentClient != null && session.CurrentClient.Equals(client, StringComparison.InvariantCultureIgnoreCase)
-							&& session.CurrentLanguage != null && session.CurrentLanguage.Equals(language, StringComparison.InvariantCultureIgnoreCase)
-							&& session.CurrentUser.IsSet())
-					{
-						Log.Verbose("Found running session with almost the same parameters to reuse, assuming that we can reuse this with the same user => " + session.SessionId);
-						footprint.SetResult(session.CurrentUser);
-						return session.CurrentUser;
+						if (session == null)
+						{
+							Log.Verbose("Running session list contains an invalid session => skip");
+							continue;
+						}
+						Log.Verbose("Check the following session: " + session.SessionId);
+						if (session.CurrentSystemID != null && session.CurrentSystemID.Equals(systemId, StringComparison.InvariantCultureIgnoreCase)
+								&& session.CurrentClient != null && session.CurrentClient.Equals(client, StringComparison.InvariantCultureIgnoreCase)
+								&& session.CurrentLanguage != null && session.CurrentLanguage.Equals(language, StringComparison.InvariantCultureIgnoreCase)
+								&& session.CurrentUser.IsSet())
+						{
+							Log.Verbose("Found running session with almost the same parameters to reuse, assuming that we can reuse this with the same user => " + session.SessionId);
+							footprint.SetResult(session.CurrentUser);
+							return session.CurrentUser;
+						}
 					}
 				}
 				// The footprint records an empty string while the method returns null. Callers
@@ -555,21 +557,24 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
 					}
 				}
 				Log.Verbose("SystemId=" + systemId + "; Client=" + client + "; Language=" + language + "; User=" + user);
-				foreach (WellavexSession session in _runningSessions)
+				lock (_runningSessions)
 				{
-					if (session == null)
+					foreach (WellavexSession session in _runningSessions)
 					{
-						Log.Verbose("Running session list contains an invalid session => skip");
-						continue;
-					}
-					// Language is resolved above but not compared here. Sessions in any language
-					// are counted.
-					if (session.CurrentSystemID != null && session.CurrentSystemID.Equals(systemId, StringComparison.InvariantCultureIgnoreCase)
-							&& session.CurrentClient != null && session.CurrentClient.Equals(client, StringComparison.InvariantCultureIgnoreCase)
-							&& session.CurrentUser != null && session.CurrentUser.IsEqualOnlyIfSet(user)
-							&& !iAlreadyProcessedSessionNr.Contains(session.SessionNumber))
-					{
-						iAlreadyProcessedSessionNr.Add(session.SessionNumber);
+						if (session == null)
+						{
+							Log.Verbose("Running session list contains an invalid session => skip");
+							continue;
+						}
+						// Language is resolved above but not compared here. Sessions in any language
+						// are counted.
+						if (session.CurrentSystemID != null && session.CurrentSystemID.Equals(systemId, StringComparison.InvariantCultureIgnoreCase)
+								&& session.CurrentClient != null && session.CurrentClient.Equals(client, StringComparison.InvariantCultureIgnoreCase)
+								&& session.CurrentUser != null && session.CurrentUser.IsEqualOnlyIfSet(user)
+								&& !iAlreadyProcessedSessionNr.Contains(session.SessionNumber))
+						{
+							iAlreadyProcessedSessionNr.Add(session.SessionNumber);
+						}
 					}
 				}
 				count = iAlreadyProcessedSessionNr.Count;

@@ -171,7 +171,8 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
 				// A cached session is reused only for the same host and client; null means a fresh
 				// session must be requested from the GUI.
 				var cachedSession = _sessionLists.FindCompatibleCachedSession(url.Host, url.Client);
-				if (cachedSession == null)
+				// A cached session lives in a wrapper, so an external session is always a new one.
+				if (cachedSession == null || parameter.ParentWindow == null)
 				{
 					if (parameter.ParentWindow != null)
 					{
@@ -856,8 +857,8 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
 				// is then discarded.
 				session.CloneFrom(cachedSession);
 				session.SetState(WellavexSession.StateT.SessionCreated);
-				// Assumes a non-null parent; the caller passes parameter.ParentWindow unchanged,
-				// so an external request with a cached match would fail here.
+				// Assumes a non-null parent; the caller restores a cached session only into a
+				// parent window.
 				session.WellavexWrapper.Parent = parentControl;
 
 				if (session.WellavexWrapper.Size != parentControl.Size)

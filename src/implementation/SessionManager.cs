@@ -110,7 +110,8 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
                 // reused. It is moved back into the parent window and navigated, which avoids a
                 // new logon.
                 CachedWellavexSession cachedSession = _sessionLists.FindCompatibleCachedSession(url.Host, url.Client, parameters.User, parameters.AccSettings);
-                if (cachedSession == null)
+                // A cached session lives in a wrapper, so an external session is always a new one.
+                if (cachedSession == null || parameters.ParentWindow == null)
                 {
                     if (parameters.ParentWindow != null)
                     {
@@ -127,7 +128,7 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
                     }
                     // When a GUI connection can be reused and an xApp state is present, the
                     // session has to be spawned from an existing backend session. If that spawn
-                    // fails, control falls out with nothing registered.
+                    // fails, the session is created as usual.
                     parameters.ReuseGuiConnection = _sessionLists.IsReusePossible(url.SystemId, ref parameters);
                     if (parameters.ReuseGuiConnection && xAppStateUsed)
                     {
@@ -136,14 +137,11 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
                             return;
                         }
                     }
-                    else
-                    {
-                        _sessionLists.AddStartingSession(session);
-                        // The session is added to the starting list before the create command is
-                        // sent. The pipe callback that follows looks it up there by window handle.
-                        _pipeManager.CreateSession(parameters);
-                        return;
-                    }
+                    _sessionLists.AddStartingSession(session);
+                    // The session is added to the starting list before the create command is
+                    // sent. The pipe callback that follows looks it up there by window handle.
+                    _pipeManager.CreateSession(parameters);
+                    return;
                 }
                 else
                 {
@@ -420,7 +418,7 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
             {
                 //save current okcode in session for sysinfo encoding later..
                 var session = _sessionLists.FindRunningSession(sessionId);
-                session.ParseOkCode(okcode);
+                session?.ParseOkCode(okcode);
 
                 return _pipeManager.SendOkCode(sessionId, okcode);
             }
@@ -746,7 +744,7 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
         public bool IsSessionBusy(string sessionId)
         {
             var oldSession = _sessionLists.FindRunningSession(sessionId);
-            if (oldSession.GetSessionInfos().IsBusy)
+            if (oldSession != null && oldSession.GetSessionInfos().IsBusy)
                 return true;
 
             return false;

@@ -28,6 +28,12 @@ namespace WellavexCom.Tests
                 Assert.Equal(WellavexSession.StateT.ClonedForCaching, first.State);
                 Assert.Equal("<ZOMBIE>", first.SessionId);
 
+                // an external session has no wrapper to take the cached one in
+                var external = new RecordingSession("R:3");
+                await WellavexEnvironment.CreateSession(shell.Parameters(Url, null), external, null);
+                Shell.WaitFor(() => external.Has("RequestEnded S000"), "the external session");
+                Assert.Equal("R:3", external.SessionId);
+
                 var next = new RecordingSession("R:2");
                 await WellavexEnvironment.CreateSession(shell.Parameters(Url.Replace("S000", "VA03"), shell.Form), next, null);
 
@@ -205,6 +211,10 @@ namespace WellavexCom.Tests
                 Shell.WaitFor(() => session.Has("RequestEnded VA02"), "the transaction");
                 Assert.Equal(13, shell.ProtocolVersion);
                 Assert.False(WellavexEnvironment.NeedToStartTransaction("R:2"));
+
+                // with an xApp state the reusable connection can't spawn a backend session here
+                var xapp = await shell.Open("R:3", Url.Replace("S000", "SU01") + "&sap-xapp-state-data=K1");
+                Assert.Equal(3, xapp.SessionNumber);
             }
         }
 
@@ -241,6 +251,8 @@ namespace WellavexCom.Tests
                 Shell.WaitFor(() => shell.Waiting.Any(w => w.Has("NewBackendSessionReceived 0")), "the waiting session");
                 var waiting = shell.Waiting.Single();
                 Assert.StartsWith("WaitingSession #", waiting.SessionId);
+                // the waiting session has no system yet
+                await shell.Open("R:3", "https://abc.example/sap/bc/gui/sap/its/webgui;~service=3200?~transaction=S000&sap-client=100");
 
                 var session = new RecordingSession("R:2");
                 Assert.True(WellavexEnvironment.SetParentForBackendSession(0, waiting.SessionId, shell.Form, session));

@@ -150,6 +150,7 @@ namespace WellavexCom.Tests
 
                 Shell.WaitFor(() => session.Has("SessionDestroyed"), "SessionDestroyed");
                 Assert.Equal(WellavexSession.StateT.Destroyed, session.State);
+                WellavexEnvironment.SendOkCode("S:1", "/nse16");
                 Assert.Equal(new[] { "HideWrapper", "DisposeWrapper" }, shell.Calls.Where(c => c.EndsWith("Wrapper") && c != "CreateWrapper"));
                 Assert.True(wrapper.IsDisposed);
                 Assert.Null(WellavexEnvironment.GetSessionIdFromList("S:1"));
