@@ -1,586 +1,682 @@
 using System;
 using System.Collections.Generic;
-using com.sap.nw.nwbc.model.api.runtime;
+
+using com.sap.nw.nwbc.model.runtime;
 using com.sap.nw.nwbc.wellavex_com.api;
+using com.sap.nw.nwbc.settings;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
+using com.sap.nw.nwbc.util.trace.ambit;
 using com.sap.nw.nwbc.util.win32;
 
 namespace com.sap.nw.nwbc.wellavex_com.implementation
 {
-	internal class SessionLists
-	{
-		/// <summary>
-		/// list containing sessions currently being started
-		/// </summary>
-		readonly List<WellavexSession> _startingSessions = new List<WellavexSession>();
+    internal class SessionLists
+    {
+        private bool _shuttingDown;
+        private readonly List<WellavexSession> _startingSessions = new List<WellavexSession>();
+        private readonly List<WellavexSession> _sessionsToDestroy = new List<WellavexSession>();
+        private readonly List<WellavexSession> _cachedSessions = new List<WellavexSession>();
+        private readonly List<WellavexSession> _runningSessions = new List<WellavexSession>();
 
-		/// <summary>
-		/// list containing sessions marked for destruction - these have been classified bad
-		/// </summary>
-		readonly List<WellavexSession> _sessionsToDestroy = new List<WellavexSession>();
+        internal void AddStartingSession(WellavexSession session)
+        {
+            if (_shuttingDown) return;
+            lock (_startingSessions)
+            {
+                _startingSessions.Add(session);
+            }
+            Log.Debug(@"AddStartingSession: " + session + @" - #starting sessions=", _startingSessions.Count);
+        }
 
-		/// <summary>
-		/// list containing sessions preexisting for quickly reuse
-		/// </summary>
-		readonly List<WellavexSession> _cachedSessions = new List<WellavexSession>();
+        internal void AddRunningSession(WellavexSession session)
+        {
+            if (_shuttingDown) return;
+            lock (_runningSessions)
+            {
+                _runningSessions.Add(session);
+            }
+            Log.Debug(@"AddRunningSession: " + session + @" - #running sessions=", _runningSessions.Count);
+        }
 
-		/// <summary>
-		/// list containing all running sessions
-		/// </summary>
-		readonly List<WellavexSession> _runningSessions = new List<WellavexSession>();
+        internal void AddCachedSession(CachedWellavexSession session)
+        {
+            if (_shuttingDown) return;
+            lock (_cachedSessions)
+            {
+                _cachedSessions.Add(session);
+            }
+            Log.Debug(@"AddCachedSession: " + session + @" - #cached sessions=", _cachedSessions.Count);
+        }
 
-		/// <summary>
-		/// shutdown state - if true, calls to add new sessions will be ignored
-		/// </summary>
-		bool _shuttingDown = false;
+        internal void AddSessionToDestroy(WellavexSession session)
+        {
+            if (_shuttingDown) return;
+            lock (_sessionsToDestroy)
+            {
+                _sessionsToDestroy.Add(session);
+            }
+            Log.Debug(@"AddSessionToDestroy: " + session + @" - #sessions to destroy= " + _sessionsToDestroy.Count);
+        }
 
-		internal void AddStartingSession(WellavexSession session)
-		{
-			if (_shuttingDown)
-				return;
+        internal WellavexSession FindStartingSession(string sessionId)
+        {
+            return FindAndRemoveSession(_startingSessions, sessionId, false);
+        }
 
-			// Each list is locked on itself. The count read for logging after the lock is released
-			// can already be stale.
-			lock (_startingSessions)
-			{
-				_startingSessions.Add(session);
-			}
-			Log.Debug("AddStartingSession: ", session, " - #starting sessions=", _startingSessions.Count);
-		}
+        internal WellavexSession FindAndRemoveStartingSession(string sessionId)
+        {
+            return FindAndRemoveSession(_startingSessions, sessionId, true);
+        }
 
-		internal void AddRunningSession(WellavexSession session)
-		{
-			if (_shuttingDown)
-				return;
+        internal List<WellavexSession> GetCachedSessions()
+        {
+            // These getters return the live internal lists, not copies, so callers that enumerate
+            // them do so without the lists' locks.
+            return _cachedSessions;
+        }
 
-			lock (_runningSessions)
-			{
-				_runningSessions.Add(session);
-			}
-			Log.Debug("AddRunningSession: ", session, " - #running sessions=", _runningSessions.Count);
-		}
+        internal WellavexSession FindAndRemoveStartingSession(IntPtr hwndMainFrame)
+        {
+            if(hwndMainFrame != IntPtr.Zero)
+            {
+                return FindAndRemoveSession(_startingSessions, hwndMainFrame, true);
+            }
+            // no session given --> check for any "starting" session and take this one
+            lock (_startingSessions)
+            {
+                if (_startingSessions.Count > 1)
+                {
+                    Log.Debug("WARNING: I might have picked the wrong session for failed WELLAVEX start");
+                }
+                var session = _startingSessions.Count > 0 ? _startingSessions[0] : null;
+                // Re-enters through the by-id lookup while this thread already holds the lock on
+                // _startingSessions; Monitor locks are reentrant, so this does not deadlock. The
+                // first entry is taken because no window handle is known, and the log above
+                // records when more than one candidate existed.
+                return session == null ? null : FindAndRemoveStartingSession(session.SessionId);
+            }
+        }
 
-		internal void AddCachedSession(CachedWellavexSession session)
-		{
-			if (_shuttingDown)
-				return;
+        internal WellavexSession FindAndRemoveRunningSession(IntPtr hwndMainFrame)
+        {
+            if (hwndMainFrame != IntPtr.Zero)
+            {
+                WellavexSession session = null;
+                // If nothing matches, Remove(null) just returns false and null is returned.
+                lock (_runningSessions)
+                {
+                    foreach (var sess in _runningSessions)
+                    {
+                        if (sess.MainFrameWindowHandle == hwndMainFrame)
+                        {
+                            session = sess;
+                            break;
+                        }
+                    }
+                    _runningSessions.Remove(session);
+                }
+                return session;
+            }
+            return null;
+        }
 
-			lock (_cachedSessions)
-			{
-				_cachedSessions.Add(session);
-			}
-			Log.Debug("AddCachedSession: ", session, " - #cached sessions=", _cachedSessions.Count);
-		}
+        internal WellavexSession FindAndRemoveSessionToDestroy(IntPtr hwndMainFrame)
+        {
+            if (hwndMainFrame != IntPtr.Zero)
+            {
+                return FindAndRemoveSession(_sessionsToDestroy, hwndMainFrame, true);
+            }
+            // no session given --> check for any session to destroy and take this one
+            lock (_sessionsToDestroy)
+            {
+                if (_sessionsToDestroy.Count > 1)
+                {
+                    Log.Debug("WARNING: I might have picked the wrong session for failed WELLAVEX start");
+                }
+                var session = _sessionsToDestroy.Count > 0 ? _sessionsToDestroy[0] : null;
+                // Same reentrant pattern as for starting sessions: the lock on _sessionsToDestroy
+                // is taken again inside the by-id lookup by the same thread.
+                return session == null ? null : FindAndRemoveSessionToDestroy(session.SessionId);
+            }
+        }
 
-		internal void AddSessionToDestroy(WellavexSession session)
-		{
-			if (_shuttingDown)
-				return;
+        private WellavexSession FindAndRemoveSessionToDestroy(string sessionId)
+        {
+            return FindAndRemoveSession(_sessionsToDestroy, sessionId, true);
+        }
 
-			lock (_sessionsToDestroy)
-			{
-				_sessionsToDestroy.Add(session);
-			}
-			Log.Debug("AddSessionToDestroy: ", session, " - #sessions to destroy= ", _sessionsToDestroy.Count);
-		}
+        private WellavexSession FindAndRemoveRunningSession(string sessionId)
+        {
+            return FindAndRemoveSession(_runningSessions, sessionId, true);
+        }
 
-		internal WellavexSession FindStartingSession(String sessionId)
-		{
-			return FindAndRemoveSession(_startingSessions, sessionId, false);
-		}
+        internal WellavexSession FindRunningSession(string sessionId)
+        {
+            return FindAndRemoveSession(_runningSessions, sessionId, false);
+        }
 
-		internal WellavexSession FindAndRemoveStartingSession(String sessionId)
-		{
-			return FindAndRemoveSession(_startingSessions, sessionId, remove: true);
-		}
+        internal CachedWellavexSession FindAndRemoveCachedSession(string sessionId)
+        {
+            return FindAndRemoveSession(_cachedSessions, sessionId, true) as CachedWellavexSession;
+        }
 
-		/// <summary>
-		/// Returns the live list, not a copy. Callers must lock on it before iterating, just as
-		/// this class does.
-		/// </summary>
-		internal List<WellavexSession> GetCachedSessions()
-		{
-			return _cachedSessions;
-		}
+        internal CachedWellavexSession FindCompatibleCachedSession(string host, string client, string user, AccSettings accSettings)
+        {
+            // _cachedSessions is readonly and initialized, so only a null host or client can
+            // trigger this early return.
+            if (_cachedSessions == null || host == null || client == null)
+            {
+                return null;
+            }
 
-		internal WellavexSession FindAndRemoveStartingSession(IntPtr hwndMainFrame)
-		{
-			if (hwndMainFrame != IntPtr.Zero)
-				return FindAndRemoveSession(_startingSessions, hwndMainFrame, remove: true);
+            CachedWellavexSession result = null;
+            lock (_cachedSessions)
+            {
+                foreach (var session in _cachedSessions)
+                {
+                    // this only works if the host is a system id (because in case of application servers we don't know the host a priori, won't work with dynamic tenant access either)
+                    // in the latter case we need to remove the cached session permanently first
+                    if (SameHostAndClient(session, host, client)) 
+                    {
+                        // The last compatible entry in the list wins, unless an earlier one already
+                        // belongs to the requested user.
+                        if (SameAppearance(session as CachedWellavexSession, accSettings) &&
+                            !(result != null && user.IsSet() && user.Equals(result.CurrentUser, StringComparison.CurrentCultureIgnoreCase)))
+                        {
+                            result = session as CachedWellavexSession;
+                        }
+                    }
+                }
+            }
 
-			lock (_startingSessions)
-			{
-				if (_startingSessions.Count > 1)
-					Log.Debug("WARNING: I might have picked the wrong session for failed WELLAVEX start");
+            // The user check only applies when both users are set. If either one is empty, the
+            // match is accepted whatever the user.
+            if (result != null && result.CurrentUser.IsSet() && user.IsSet())
+            {
+                if(!result.CurrentUser.Equals(user, StringComparison.CurrentCultureIgnoreCase)) // we have "user" only when reusing sessions is possible already (e.g. with SNC when using WebGUI later - so this is a double check)
+                {
+                    // user are not identical, so we cannot use this cached session as it was login for another user,
+                    // but keep the cached session because it can be used for another WebGUI
+                    Log<Ambits.WellaVex>.Verbose("Found a cached session, but users are not identical (CachedSession.User = " + result.CurrentUser + ", Connection.User = " + user + "). We could not use this cached session and just skip it.");
+                    // The session stays in the cache; only this lookup rejects it.
+                    result = null;
+                }
+            }
+            return result;
+        }
 
-				// Only index 0 is tried; an empty list gives null. With more than one starting
-				// session the pick may be wrong, which is why a warning is logged first.
-				WellavexSession session = _startingSessions.Count > 0 ? _startingSessions[0] : null;
-				// The session is removed by its id through a second lookup, re-entering the lock
-				// this thread already holds. Monitor locks are reentrant, so this does not
-				// deadlock.
-				return session != null ? FindAndRemoveStartingSession(session.SessionId) : null;
-			}
-		}
+        // act as "WellavexSession" (not using CachedSession) because CachedSession has not all parameters set (e.g. EAI prefix)
+        private static bool SameAppearance(WellavexSession session, AccSettings accSettings = null)
+        {
+            AccSettings actualAccSetting = accSettings ?? WellavexEnvironment.CurrentAccSettings();
+            return session.AppearanceAccSettings.Theme.Equals(actualAccSetting.Theme)
+                   && session.AppearanceAccSettings.FontSize == actualAccSetting.FontSize
+                   && session.AppearanceAccSettings.OpticalZoom == actualAccSetting.OpticalZoom
+                   && session.AppearanceAccSettings.IsAccMode == actualAccSetting.IsAccMode
+                   && session.AppearanceAccSettings.IsAnimatedFocusOn == actualAccSetting.IsAnimatedFocusOn;
+        }
 
-		internal WellavexSession FindAndRemoveSessionToDestroy(IntPtr hwndMainFrame)
-		{
-			if (hwndMainFrame != IntPtr.Zero)
-				return FindAndRemoveSession(_sessionsToDestroy, hwndMainFrame, remove: true);
+        internal int CountCompatibleSessions(string host, string client, bool skipStandaloneWellavex)
+        {
+            // The total covers running and cached sessions. Starting sessions and sessions to
+            // destroy are not counted.
+            int nCount = CountCompatibleSessions(_runningSessions, host, client, skipStandaloneWellavex);
+            nCount += CountCompatibleSessions(_cachedSessions, host, client, skipStandaloneWellavex);
+            return nCount;
+        }
 
-			lock (_sessionsToDestroy)
-			{
-				if (_sessionsToDestroy.Count > 1)
-					Log.Debug("WARNING: I might have picked the wrong session for failed WELLAVEX start");
+        private static int CountCompatibleSessions(ICollection<WellavexSession> list, string host, string client, bool skipStandaloneWellavex)
+        {
+            if (list == null || host == null || client == null)
+            {
+                return 0;
+            }
 
-				// Same rule as for starting sessions: only the first entry is tried, and an empty
-				// list gives null.
-				WellavexSession session = _sessionsToDestroy.Count > 0 ? _sessionsToDestroy[0] : null;
-				return session != null ? FindAndRemoveSessionToDestroy(session.SessionId) : null;
-			}
-		}
+            int nCount = 0;
+            lock (list)
+            {
+                foreach (WellavexSession session in list)
+                {
+                    // Sessions without a wrapper window run as standalone WELLAVEX; when requested,
+                    // they are left out of the count.
+                    if (skipStandaloneWellavex && session.WrapperWndHandle == IntPtr.Zero)
+                    {
+                        continue;
+                    }
+                    if (SameHostAndClient(session, host, client))
+                    {
+                        if (SameAppearance(session))
+                        {
+                            nCount++;
+                        }
+                    }
+                }
+            }
+            return nCount;
+        }
 
-		private WellavexSession FindAndRemoveSessionToDestroy(String sessionId)
-		{
-			return FindAndRemoveSession(_sessionsToDestroy, sessionId, remove: true);
-		}
+        private static bool SameHostAndClient(IWellaVexSession s1, string host, string client)
+        {
+            // Only the part before the first dot is compared, so "ABC.example" matches a session
+            // whose CurrentHost is "abc". A leading dot (idxDot == 0) leaves the host unchanged.
+            // Client must match exactly, including case.
+            int idxDot = host.IndexOf('.');
+            if (idxDot > 0)
+            {
+                host = host.Substring(0, idxDot);
+            }
+            return s1.CurrentClient == client && s1.CurrentHost.ToUpperInvariant() == host.ToUpperInvariant();
+        }
 
-		private WellavexSession FindAndRemoveRunningSession(String sessionId)
-		{
-			return FindAndRemoveSession(_runningSessions, sessionId, remove: true);
-		}
+        /// <summary>
+        /// The lists are searched in this order: running, starting, to-destroy, cached. The search
+        /// stops at the first list that holds the id, so a session found in one list is removed
+        /// only from that list.
+        /// </summary>
+        internal void RemoveSession(string sessionId)
+        {
+            // During shutdown the lists are being iterated and cleared, so a removal now would
+            // modify a list while it is enumerated.
+            if (_shuttingDown) return;
+            WellavexSession session = FindAndRemoveRunningSession(sessionId);
+            if (session != null)
+            {
+                Log.Debug(@"Removed running session: " + session + @" - #running sessions=", _runningSessions.Count);
+            }
+            if (session == null)
+            {
+                session = FindAndRemoveStartingSession(sessionId);
+                if (session != null)
+                {
+                    Log.Debug(@"Removed starting session: " + session + @" - #starting sessions=", _startingSessions.Count);
+                }
+            }
+            if (session == null)
+            {
+                session = FindAndRemoveSessionToDestroy(sessionId);
+                if (session != null)
+                {
+                    Log.Debug(@"Removed session marked as to-destroy: " + session + @" - #sessions to destroy= " + _sessionsToDestroy.Count);
+                }
+            }
+            if (session == null)
+            {
+                session = FindAndRemoveCachedSession(sessionId);
+                if (session != null)
+                {
+                    Log.Debug(@"Removed session marked as cached: " + session + @" - #cached sessions= " + _cachedSessions.Count);
+                }
+            }
+        }
 
-		internal WellavexSession FindRunningSession(String sessionId)
-		{
-			return FindAndRemoveSession(_runningSessions, sessionId, remove: false);
-		}
+        internal void DoShutdown(string reason)
+        {
+            OnShutdown(reason);
+        }
 
-		internal CachedWellavexSession FindAndRemoveCachedSession(String sessionId)
-		{
-			return FindAndRemoveSession(_cachedSessions, sessionId, remove: true) as CachedWellavexSession;
-		}
+        private static void LogVerbose(string title, ICollection<WellavexSession> list, bool bLogItems)
+        {
+            // This early return skips the count and the per-item formatting when verbose tracing
+            // is off.
+            if (LogInfrastructure.TraceLevel < TraceLevels.Verbose)
+            {
+                return;
+            }
+            Log.Verbose(title + list.Count);
 
-		internal CachedWellavexSession FindCompatibleCachedSession(String host, String client)
-		{
-			if (_cachedSessions == null || host == null || client == null)
-				return null;
-			CachedWellavexSession retSession = null;
-			lock (_cachedSessions)
-			{
-				// The loop does not stop at the first match. The last compatible cached session in
-				// list order is returned.
-				foreach (WellavexSession session in _cachedSessions)
-				{
-					if (SameHostAndClient(session, host, client))
-					{
-						// SameAppearance reads the session's appearance settings. A non-cached
-						// session in this list becomes null after the cast and would throw there.
-						if (SameAppearance(session as CachedWellavexSession))
-							retSession = session as CachedWellavexSession;
-					}
-				}
-			}
-			return retSession;
-		}
+            if (bLogItems)
+            {
+                int i = 0;
+                foreach (WellavexSession session in list)
+                {
+                    Log.Verbose("\t#" + i + @": " + session);
+                    i++;
+                }
+            }
+        }
 
-		/// <summary>
-		/// Compares theme, font size, accessibility mode and animated focus with the current
-		/// settings. A cached session is only reusable when all four match.
-		/// </summary>
-		private static bool SameAppearance(WellavexSession session)
-		{
-			var curSettings = WellavexEnvironment.CurrentAccSettings();
-			return session.AppearanceAccSettings.Theme.Equals(curSettings.Theme) &&
-				   session.AppearanceAccSettings.FontSize == curSettings.FontSize &&
-				   session.AppearanceAccSettings.IsAccMode == curSettings.IsAccMode &&
-				   session.AppearanceAccSettings.IsAnimatedFocusOn == curSettings.IsAnimatedFocusOn;
-		}
+        private void LogVerbose(bool bLogItems)
+        {
+            if (LogInfrastructure.TraceLevel < TraceLevels.Verbose)
+            {
+                return;
+            }
+            LogVerbose(@"#starting sessions  : ", _startingSessions, bLogItems);
+            LogVerbose(@"#sessions to destroy: ", _sessionsToDestroy, bLogItems);
+            LogVerbose(@"#running sessions   : ", _runningSessions, bLogItems);
+            LogVerbose(@"#cached sessions   : ", _cachedSessions, bLogItems);
+        }
 
-		internal int CountCompatibleSessions(String host, String client, bool skipStandaloneWellavex)
-		{
-			int result = CountCompatibleSessions(_runningSessions, host, client, skipStandaloneWellavex);
-			result += CountCompatibleSessions(_cachedSessions, host, client, skipStandaloneWellavex);
-			return result;
-		}
 
-		private static int CountCompatibleSessions(ICollection<WellavexSession> list, String host, String client, bool skipStandaloneWellavex)
-		{
-			if (list == null || host == null || client == null)
-				return 0;
-			int result = 0;
-			lock (list)
-			{
-				foreach (WellavexSession session in list)
-				{
-					// Skipping sessions with a zero wrapper handle leaves only sessions that are
-					// hosted in a wrapper window.
-					if (skipStandaloneWellavex && session.WrapperWndHandle == IntPtr.Zero)
-						continue;
-					if (SameHostAndClient(session, host, client) &&
-						SameAppearance(session))
-					{
-						result++;
-					}
-				}
-			}
-			return result;
-		}
+        internal void OnShutdown(string reason)
+        {
+            using (new Footprint())
+            {
+                // While this flag is set, Add* and RemoveSession do nothing. This keeps callbacks
+                // fired from session.OnShutdown from changing the lists being walked. The flag is
+                // reset afterwards so the lists can be used again.
+                _shuttingDown = true;
+                LogVerbose(true); // bLog = true: log all existing sessions
+                // Running sessions are shut down first, then starting, then to-destroy, then
+                // cached. Each list is emptied after its sessions are notified.
+                OnShutdownAllSessions(_runningSessions, reason);
+                OnShutdownAllSessions(_startingSessions, reason);
+                OnShutdownAllSessions(_sessionsToDestroy, reason);
+                OnShutdownAllSessions(_cachedSessions, reason);
+                LogVerbose(true); // bLog = true: log all existing sessions
+                _shuttingDown = false;
+            }
+        }
 
-		private static bool SameHostAndClient(IWellaVexSession s1, String host, String client)
-		{
-			// The host is cut at the first dot, so "abc.example.com" compares as "abc". A leading
-			// dot (index 0) keeps the whole string. Only the given host is cut, not the session's
-			// CurrentHost.
-			int l = host.IndexOf('.');
-			if (l > 0)
-			{
-				host = host.Substring(0, l);
-			}
-			return s1.CurrentClient == client &&
-				s1.CurrentHost.ToUpperInvariant() == host.ToUpperInvariant();
-		}
+        private static void OnShutdownAllSessions(List<WellavexSession> list, string reason)
+        {
+            if (list == null)
+            {
+                return;
+            }
 
-		internal void RemoveSession(String sessionId)
-		{
-			if (_shuttingDown)
-				return;
+            lock (list)
+            {
+                // Clear runs only after every session has been notified. If one OnShutdown call
+                // throws, this list and the lists after it are not cleared.
+                foreach (WellavexSession session in list)
+                {
+                    session.OnShutdown(session.SessionId, reason);
+                }
+                list.Clear();
+            }
+        }
 
-			// Lists are searched in the order running, starting, to-destroy, cached. The first hit
-			// ends the search, so an id present in several lists is removed from one only.
-			WellavexSession session = FindAndRemoveRunningSession(sessionId);
-			if (session != null)
-			{
-				Log.Debug("Removed running session: ", session, " - #running sessions=", _runningSessions.Count);
-			}
-			if (session == null)
-			{
-				session = FindAndRemoveStartingSession(sessionId);
-				if (session != null)
-				{
-					Log.Debug("Removed starting session: ", session, " - #starting sessions=", _startingSessions.Count);
-				}
-			}
-			if (session == null)
-			{
-				session = FindAndRemoveSessionToDestroy(sessionId);
-				if (session != null)
-				{
-					Log.Debug("Removed session marked as to-destroy: ", session, " - #sessions to destroy= ", _sessionsToDestroy.Count);
-				}
-			}
-			if (session == null)
-			{
-				session = FindAndRemoveCachedSession(sessionId);
-				if (session != null)
-				{
-					Log.Debug("Removed session marked as cached: ", session, " - #cached sessions= ", _cachedSessions.Count);
-				}
-			}
-		}
+        private static WellavexSession FindAndRemoveSession(ICollection<WellavexSession> list, string sessionId, bool bRemove)
+        {
+            if(list == null)
+            {
+                return null;
+            }
 
-		internal void DoShutdown(String reason)
-		{
-			OnShutdown(reason);
-		}
+            lock (list)
+            {
+                foreach (WellavexSession session in list)
+                {
+                    if (session.SessionId == sessionId)
+                    {
+                        if (bRemove)
+                        {
+                            list.Remove(session);
+                        }
+                        return session;
+                    }
+                }
+            }
+            return null;
+        }
 
-		private static void LogVerbose(String title, ICollection<WellavexSession> list, bool bLogItems)
-		{
-			if (LogInfrastructure.TraceLevel < TraceLevel.Verbose)
-				return;
-			Log.Verbose(title, list.Count);
-			if (bLogItems)
-			{
-				int i = 0;
-				foreach (WellavexSession session in list)
-				{
-					Log.Verbose("\t#", i, ": ", session);
-					++i;
-				}
-			}
-		}
+        private static WellavexSession FindAndRemoveSession(ICollection<WellavexSession> list, IntPtr hwndMainFrame, bool bRemove)
+        {
+            if (list == null)
+            {
+                return null;
+            }
+            WellavexSession result = null;
+            // A main frame with a parent window is embedded, so it is matched by containment in a
+            // session's wrapper window. A main frame without a parent is ex-place, and it can only
+            // match a session that has no wrapper handle.
+            IntPtr wrapperHandle = Native.GetParent(hwndMainFrame);
+            bool bHasParent = wrapperHandle != IntPtr.Zero;
+            lock (list)
+            {
+                foreach (WellavexSession session in list)
+                {
+                    if (bHasParent)
+                    {
+                        if (Native.IsChild(session.WrapperWndHandle, hwndMainFrame))
+                        {
+                            result = session;
+                            break;
+                        }
+                    }
+                    else
+                    {
+                        // Ex-place match: the first session without a wrapper window is taken with
+                        // no further check. With several such sessions this may be the wrong one,
+                        // which is what the warning below records.
+                        if (session.WrapperWndHandle == IntPtr.Zero)
+                        {
+                            // no real check, return the first session
+                            result = session;
+                            if (list.Count > 1)
+                            {
+                                Log.Debug("WARNING: I might have picked the wrong session for ex-place WELLAVEX window " + hwndMainFrame.ToString("X"));
+                            }
+                            break;
+                        }
+                    }
+                }
+                if(result != null && bRemove)
+                {
+                    list.Remove(result);
+                }
+            }
 
-		private void LogVerbose(bool bLogItems)
-		{
-			if (LogInfrastructure.TraceLevel < TraceLevel.Verbose)
-				return;
+            return result;
+        }
+        internal List<WellavexSession> GetAllRunningSessions()
+        {
+            return _runningSessions;
+        }
 
-			LogVerbose("#starting sessions  : ", _startingSessions, bLogItems);
-			LogVerbose("#sessions to destroy: ", _sessionsToDestroy, bLogItems);
-			LogVerbose("#running sessions   : ", _runningSessions, bLogItems);
-			LogVerbose("#cached sessions   : ", _cachedSessions, bLogItems);
-		}
+        internal List<WellavexSession> GetAllRunningSessionsForSystem(WellavexUrl url)
+        {
+            var resultList = new List<WellavexSession>();
+            if (url == null) return resultList;
+            lock (_runningSessions)
+            {
+                foreach (var wellaVexSession in _runningSessions)
+                {
+                    if (url.SystemId.IsSet())
+                    {
+                        if (wellaVexSession.CurrentSystemID == url.SystemId)
+                        {
+                            resultList.Add(wellaVexSession);
+                        }
+                    }
+                    else if(url.Host.IsSet())
+                    {
+                        // Without a system id, the match is a substring test: the session's system id
+                        // only has to occur somewhere in the URL host, ignoring case. A session that has
+                        // no system id yet doesn't match.
+                        if (wellaVexSession.CurrentSystemID.IsSet() && url.Host.ToLower().Contains(wellaVexSession.CurrentSystemID.ToLower()))
+                        {
+                            resultList.Add(wellaVexSession);
+                        }
+                    }
+                }
+            }
+            return resultList;
+        }
 
-		internal void OnShutdown(String reason)
-		{
-			using (new Footprint())
-			{
-				// While set, every Add method and RemoveSession return at once. This stops
-				// sessions that react to OnShutdown from changing the lists while they are
-				// iterated. The flag is reset at the end, so the object can be used again
-				// afterwards.
-				_shuttingDown = true;
-				LogVerbose(bLogItems: true);
-				OnShutdownAllSessions(_runningSessions, reason);
-				OnShutdownAllSessions(_startingSessions, reason);
-				OnShutdownAllSessions(_sessionsToDestroy, reason);
-				OnShutdownAllSessions(_cachedSessions, reason);
-				LogVerbose(bLogItems: true);
-				_shuttingDown = false;
-			}
-		}
+        internal List<WellavexSession> GetAllStartingSessions()
+        {
+            return _startingSessions;
+        }
 
-		private static void OnShutdownAllSessions(List<WellavexSession> list, String reason)
-		{
-			if (list == null)
-				return;
-			lock (list)
-			{
-				foreach (WellavexSession session in list)
-				{
-					// OnShutdown runs under the list lock and inside the foreach. A callback that
-					// adds to or removes from this same list on another path would break the
-					// enumeration.
-					session.OnShutdown(session.SessionId, reason);
-				}
-				// The list is cleared only after every session has been notified. An exception
-				// from one session leaves the list uncleared and skips the lists that follow.
-				list.Clear();
-			}
-		}
+        /// <summary>
+        /// Unlike the getters, this returns a snapshot copy. Each source list is locked only while
+        /// it is copied, so the two parts are not taken at the same instant.
+        /// </summary>
+        internal List<WellavexSession> GetAllActiveSessions()
+        {
+            var activeSessions = new List<WellavexSession>();
+            lock (_startingSessions)
+            {
+                activeSessions.AddRange(_startingSessions);
+            }
+            lock (_runningSessions)
+            {
+                activeSessions.AddRange(_runningSessions);
+            }
+            return activeSessions;
+        }
 
-		private static WellavexSession FindAndRemoveSession(ICollection<WellavexSession> list, String sessionId, bool remove)
-		{
-			if (list == null)
-				return null;
-			lock (list)
-			{
-				foreach (WellavexSession session in list)
-				{
-					if (session.SessionId == sessionId)
-					{
-						if (remove)
-						{
-							// Returning right after Remove keeps the foreach from touching the
-							// modified list. Continuing the loop would throw
-							// InvalidOperationException.
-							list.Remove(session);
-						}
-						return session;
-					}
-				}
-			}
-			return null;
-		}
+        internal bool IsReusePossible(string systemId, ref IWellaVexSessionParameters sessionParameter)
+        {
+            using (var footprint = new Footprint(null, @"SystemId = ", systemId))
+            {
+                string client = sessionParameter.Client;
+                string user = sessionParameter.User;
+                string language = sessionParameter.Language;
 
-		private static WellavexSession FindAndRemoveSession(ICollection<WellavexSession> list, IntPtr hwndMainFrame, bool remove)
-		{
-			if (list == null)
-				return null;
+                // if we have the additional parameters inside the "rfcDetails" we ignore the original parameters above
+                if (sessionParameter.rfcDetails != null)
+                {
+                    if (sessionParameter.rfcDetails.SystemId.IsSet())
+                    {
+                        systemId = sessionParameter.rfcDetails.SystemId;
+                    }
+                    if (sessionParameter.rfcDetails.Client.IsSet())
+                    {
+                        client = sessionParameter.rfcDetails.Client;
+                    }
+                    if (sessionParameter.rfcDetails.Language.IsSet())
+                    {
+                        language = sessionParameter.rfcDetails.Language;
+                    }
+                    if (sessionParameter.rfcDetails.User.IsSet())
+                    {
+                        user = sessionParameter.rfcDetails.User;
+                    }
+                }
 
-			WellavexSession session = null;
-			// A window with a parent is treated as hosted inside a wrapper window and is matched
-			// by child relation. A window without a parent only matches a session whose wrapper
-			// handle is zero.
-			IntPtr parentWindow = Native.GetParent(hwndMainFrame);
-			bool bParentExists = (parentWindow != IntPtr.Zero);
-			lock (list)
-			{
-				foreach (WellavexSession iteratedSession in list)
-				{
-					if (bParentExists)
-					{
-						if (!Native.IsChild(iteratedSession.WrapperWndHandle, hwndMainFrame))
-							continue;
-						session = iteratedSession;
-						break;
-					}
-					
-					if (iteratedSession.WrapperWndHandle != IntPtr.Zero)
-						continue;
+                Log.Verbose(@"SystemId=" + systemId + @"; Client=" + client + @"; Language=" + language + @"; User=" + user);
+                lock (_runningSessions)
+                {
+                    foreach (var runningSession in _runningSessions)
+                    {
+                        if (runningSession == null)
+                        {
+                            Log.Verbose(@"Running session list contains an invalid session => skip");
+                            continue;
+                        }
+                        Log.Verbose(@"Check the following session: " + runningSession.SessionId);
+                        // IsEqualOnlyIfSet on the user presumably lets an unset requested user match
+                        // any session user; the first matching running session decides the result.
+                        if (runningSession.CurrentSystemID != null && runningSession.CurrentSystemID.Equals(systemId, StringComparison.InvariantCultureIgnoreCase) &&
+                            runningSession.CurrentClient != null && runningSession.CurrentClient.Equals(client, StringComparison.InvariantCultureIgnoreCase) &&
+                            runningSession.CurrentLanguage != null && runningSession.CurrentLanguage.Equals(language, StringComparison.InvariantCultureIgnoreCase) &&
+                            runningSession.CurrentUser != null && runningSession.CurrentUser.IsEqualOnlyIfSet(user))
+                        {
+                            Log.Verbose(@"Found running session with almost the same parameters to reuse => " + runningSession.SessionId);
+                            // now we check for snc != null which is a new signal which tell us to ignore the user as well ...
+                            if (sessionParameter.rfcDetails != null && sessionParameter.rfcDetails.IsSnc && !user.IsSet())
+                            {
+                                // look for the currentUser and set it as user => we can reuse the session ... so SNC
+                                Log.Verbose("SNC is activated => it is possible to reuse connection with user " + runningSession.CurrentUser);
+                                sessionParameter.User = runningSession.CurrentUser;
+                            }
+                            footprint.SetResult(true);
+                            return true;
+                        }
+                    }
+                }
+                footprint.SetResult(false);
+                return false;
+            }
+        }
 
-					/* Take the first session that is not a wrapped session.
-					 * If the list holds more than one session, print a debug message. */
-					session = iteratedSession;
-					// The first unwrapped session is taken. With more than one entry in the list
-					// the choice may be wrong, so a warning is logged.
-					if (list.Count > 1)
-						Log.Debug("WARNING: I might have picked the wrong session for ex-place WELLAVEX window " + hwndMainFrame.ToString("X"));
-					break;
-				}
-				if (session != null && remove)
-				{
-					list.Remove(session);
-				}
-			}
+        internal string GetUserForReusableSessions(string systemId, string client, string language)
+        {
+            using (var footprint = new Footprint(null))
+            {
+                // No SystemId or Client available - this sign is used to fail early if user is not provided in the input parameter
+                if (!systemId.IsSet() || !client.IsSet() || !language.IsSet())
+                {
+                    return null;
+                }
 
-			return session;
-		}
+                Log.Verbose(@"SystemId=" + systemId + @"; Client=" + client + @"; Language=" + language);
+                lock (_runningSessions)
+                {
+                    foreach (var runningSession in _runningSessions)
+                    {
+                        if (runningSession == null)
+                        {
+                            Log.Verbose(@"Running session list contains an invalid session => skip");
+                            continue;
+                        }
+                        Log.Verbose(@"Check the following session: " + runningSession.SessionId);
+                        if (runningSession.CurrentSystemID != null && runningSession.CurrentSystemID.Equals(systemId, StringComparison.InvariantCultureIgnoreCase) &&
+                            runningSession.CurrentClient != null && runningSession.CurrentClient.Equals(client, StringComparison.InvariantCultureIgnoreCase) &&
+                            runningSession.CurrentLanguage != null && runningSession.CurrentLanguage.Equals(language, StringComparison.InvariantCultureIgnoreCase) &&
+                            runningSession.CurrentUser.IsSet())
+                        {
+                            Log.Verbose(@"Found running session with almost the same parameters to reuse, assuming that we can reuse this with the same user => " + runningSession.SessionId);
+                            footprint.SetResult(runningSession.CurrentUser);
+                            return runningSession.CurrentUser;
+                        }
+                    }
+                }
+                // The footprint records an empty string while the method returns null when no
+                // session has a user.
+                footprint.SetResult("");
+                return null;
+            }
+        }
 
-		/// <summary>
-		/// Returns the live running list, not a copy. Callers must lock on it before iterating.
-		/// </summary>
-		internal List<WellavexSession> GetAllRunningSessions()
-		{
-			return _runningSessions;
-		}
+        internal int GetSessionCount(string systemId, string client, string user, string language, RfcDestinationDetails rfcDetails)
+        {
+            using (var footprint = new Footprint(null, @"SystemId = ", systemId, @"client = ", client))
+            {
+                var result = 0;
+                var testList = new List<int>();
+                if (rfcDetails != null)
+                {
+                    if (rfcDetails.SystemId.IsSet())
+                    {
+                        systemId = rfcDetails.SystemId;
+                    }
+                    if (rfcDetails.Client.IsSet())
+                    {
+                        client = rfcDetails.Client;
+                    }
+                    if (rfcDetails.Language.IsSet())
+                    {
+                        language = rfcDetails.Language;
+                    }
+                    if (rfcDetails.User.IsSet())
+                    {
+                        user = rfcDetails.User;
+                    }
+                }
 
-		internal bool IsReusePossible(string systemId, ref WellavexEnvironment.CreateSessionParameter sessionParameter)
-		{
-			using (Footprint footprint = new Footprint(null, "SystemId = ", systemId))
-			{
-				string client = sessionParameter.Client;
-				string user = sessionParameter.User;
-				string language = sessionParameter.Language;
-				// Set values in the RFC details override the given system id, client, language and
-				// user. Unset values keep the original.
-				if (sessionParameter.rfcDetails != null)
-				{
-					if (sessionParameter.rfcDetails.SystemId.IsSet())
-					{
-						systemId = sessionParameter.rfcDetails.SystemId;
-					}
-					if (sessionParameter.rfcDetails.Client.IsSet())
-					{
-						client = sessionParameter.rfcDetails.Client;
-					}
-					if (sessionParameter.rfcDetails.Language.IsSet())
-					{
-						language = sessionParameter.rfcDetails.Language;
-					}
-					if (sessionParameter.rfcDetails.User.IsSet())
-					{
-						user = sessionParameter.rfcDetails.User;
-					}
-				}
-				Log.Verbose("SystemId=" + systemId + "; Client=" + client + "; Language=" + language + "; User=" + user);
-				lock (_runningSessions)
-				{
-					foreach (WellavexSession session in _runningSessions)
-					{
-						if (session == null)
-						{
-							Log.Verbose("Running session list contains an invalid session => skip");
-							continue;
-						}
-						Log.Verbose("Check the following session: " + session.SessionId);
-						if (session.CurrentSystemID != null && session.CurrentSystemID.Equals(systemId, StringComparison.InvariantCultureIgnoreCase)
-								&& session.CurrentClient != null && session.CurrentClient.Equals(client, StringComparison.InvariantCultureIgnoreCase)
-								&& session.CurrentLanguage != null && session.CurrentLanguage.Equals(language, StringComparison.InvariantCultureIgnoreCase)
-								&& session.CurrentUser != null && session.CurrentUser.IsEqualOnlyIfSet(user))
-						{
-							Log.Verbose("Found running session with almost the same parameters to reuse => " + session.SessionId);
-							// If the SNC is activated, then the user provided can be empty
-							if (sessionParameter.rfcDetails != null && sessionParameter.rfcDetails.IsSnc && !user.IsSet())
-							{
-								Log.Verbose("SNC is activated => it is possible to reuse connection with user " + session.CurrentUser);
-								sessionParameter.User = session.CurrentUser;
-							}
-							footprint.SetResult(true);
-							return true;
-						}
-					}
-				}
-				footprint.SetResult(false);
-				return false;
-			}
-		}
-
-		internal string GetUserForReusableSessions(string systemId, string client, string language)
-		{
-			using (Footprint footprint = new Footprint(null))
-			{
-				// Returns null unless system id, client and language are all set. Any running
-				// session with a set user on that system is then accepted.
-				if (!systemId.IsSet() || !client.IsSet() || !language.IsSet())
-				{
-					return null;
-				}
-				Log.Verbose("SystemId=" + systemId + "; Client=" + client + "; Language=" + language);
-				lock (_runningSessions)
-				{
-					foreach (WellavexSession session in _runningSessions)
-					{
-						if (session == null)
-						{
-							Log.Verbose("Running session list contains an invalid session => skip");
-							continue;
-						}
-						Log.Verbose("Check the following session: " + session.SessionId);
-						if (session.CurrentSystemID != null && session.CurrentSystemID.Equals(systemId, StringComparison.InvariantCultureIgnoreCase)
-								&& session.CurrentClient != null && session.CurrentClient.Equals(client, StringComparison.InvariantCultureIgnoreCase)
-								&& session.CurrentLanguage != null && session.CurrentLanguage.Equals(language, StringComparison.InvariantCultureIgnoreCase)
-								&& session.CurrentUser.IsSet())
-						{
-							Log.Verbose("Found running session with almost the same parameters to reuse, assuming that we can reuse this with the same user => " + session.SessionId);
-							footprint.SetResult(session.CurrentUser);
-							return session.CurrentUser;
-						}
-					}
-				}
-				// The footprint records an empty string while the method returns null. Callers
-				// only see null for "no reusable session".
-				footprint.SetResult("");
-				return null;
-			}
-		}
-
-		/// <summary>
-		/// This method returns the number of sessions currently running in the specified system and client.
-		/// </summary>
-		/// <returns>the number of sessions currently running in the specified system and client</returns>
-		internal int GetSessionCount(String systemId, String client, String user, String language, RfcDestinationDetails rfcDetails)
-		{
-			using (Footprint footprint = new Footprint(null, "SystemId = ", systemId, "client = ", client))
-			{
-				int count = 0;
-				// Counts distinct session numbers, not sessions. Two running sessions sharing a
-				// number count once, e.g. numbers 1, 1 and 2 give a count of 2.
-				List<int> iAlreadyProcessedSessionNr = new List<int>();
-				if (rfcDetails != null)
-				{
-					if (rfcDetails.SystemId.IsSet())
-					{
-						systemId = rfcDetails.SystemId;
-					}
-					if (rfcDetails.Client.IsSet())
-					{
-						client = rfcDetails.Client;
-					}
-					if (rfcDetails.Language.IsSet())
-					{
-						language = rfcDetails.Language;
-					}
-					if (rfcDetails.User.IsSet())
-					{
-						user = rfcDetails.User;
-					}
-				}
-				Log.Verbose("SystemId=" + systemId + "; Client=" + client + "; Language=" + language + "; User=" + user);
-				lock (_runningSessions)
-				{
-					foreach (WellavexSession session in _runningSessions)
-					{
-						if (session == null)
-						{
-							Log.Verbose("Running session list contains an invalid session => skip");
-							continue;
-						}
-						// Language is resolved above but not compared here. Sessions in any language
-						// are counted.
-						if (session.CurrentSystemID != null && session.CurrentSystemID.Equals(systemId, StringComparison.InvariantCultureIgnoreCase)
-								&& session.CurrentClient != null && session.CurrentClient.Equals(client, StringComparison.InvariantCultureIgnoreCase)
-								&& session.CurrentUser != null && session.CurrentUser.IsEqualOnlyIfSet(user)
-								&& !iAlreadyProcessedSessionNr.Contains(session.SessionNumber))
-						{
-							iAlreadyProcessedSessionNr.Add(session.SessionNumber);
-						}
-					}
-				}
-				count = iAlreadyProcessedSessionNr.Count;
-				footprint.SetResult(count);
-				return count;
-			}
-		}
-	}
+                Log.Verbose(@"SystemId=" + systemId + @"; Client=" + client + @"; Language=" + language + @"; User=" + user);
+                lock (_runningSessions)
+                {
+                    foreach (var runningSession in _runningSessions)
+                    {
+                        if (runningSession == null)
+                        {
+                            Log.Verbose(@"Running session list contains an invalid session => skip");
+                            continue;
+                        }
+                        if (runningSession.CurrentSystemID != null && runningSession.CurrentSystemID.Equals(systemId, StringComparison.InvariantCultureIgnoreCase) &&
+                            runningSession.CurrentClient != null && runningSession.CurrentClient.Equals(client, StringComparison.InvariantCultureIgnoreCase) &&
+                            runningSession.CurrentUser != null && runningSession.CurrentUser.IsEqualOnlyIfSet(user))
+                        {
+                            // Sessions are counted by distinct SessionNumber, so several sessions
+                            // sharing a number count once. Example: session numbers 1, 1 and 2 give a
+                            // count of 2.
+                            if (!testList.Contains(runningSession.SessionNumber))
+                            {
+                                testList.Add(runningSession.SessionNumber);
+                            }
+                        }
+                    }
+                }
+                result = testList.Count;
+                footprint.SetResult(result);
+                return result;
+            }
+        }
+    }
 }
