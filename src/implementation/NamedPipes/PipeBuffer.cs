@@ -18,8 +18,8 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation.NamedPipes
 
         public void TraceVerbose(string prefix)
         {
-            // Below trace level 4, nothing is decoded or logged.
-            if ((int)LogInfrastructure.TraceLevel < 4) { return; }
+            // Below the verbose trace level, nothing is decoded or logged.
+            if (LogInfrastructure.TraceLevel < TraceLevels.Verbose) { return; }
 
             byte[] buffer = ToArray();
             string content = Encoding.Unicode.GetString(buffer);
