@@ -912,8 +912,7 @@ namespace com.sap.nw.nwbc.wellavex_com.api
 
             public object Clone()
             {
-                var dup = new ExtractedFieldData(this);
-                return dup;
+                return new ExtractedFieldData(this);
             }
 
             public override string ToString()
@@ -953,9 +952,7 @@ namespace com.sap.nw.nwbc.wellavex_com.api
 
                 foreach (var rVal in this)
                 {
-                    var newRVal = rVal.Clone() as ExtractedFieldData;
-
-                    dup.Add(newRVal);
+                    dup.Add(rVal.Clone() as ExtractedFieldData);
                 }
 
                 return dup;
