@@ -824,16 +824,16 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
                     switch (eventName)
                     {
                         case "SessionCreated":
-                            IntPtr hwndMainFrame_s;
-                            msg.GetValue("hwndMainFrame", out hwndMainFrame_s);
+                            IntPtr hwndMainFrame;
+                            msg.GetValue("hwndMainFrame", out hwndMainFrame);
                             Trace.Assert(sessionId.IsSet());
                             if (HRESULT.SUCCEEDED(hr))
                             {
-                                sl.OnEventSessionCreated(sessionId, msg, hwndMainFrame_s);
+                                sl.OnEventSessionCreated(sessionId, msg, hwndMainFrame);
                             }
                             else
                             {
-                                sl.OnEventSessionCreatedFailed(sessionId, msg, hwndMainFrame_s, hr);
+                                sl.OnEventSessionCreatedFailed(sessionId, msg, hwndMainFrame, hr);
                             }
                             break;
                         case "SessionDestroyed":
@@ -962,17 +962,17 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
                         // (tried changing the threading mode in the test ctor, but the problem persists)
                         IntPtr hwnd;
                         msg.GetValue("hwndMainFrame", out hwnd);
-                        ISessionListener newSessionListenerA;
+                        ISessionListener sessionListener;
                         // The new-session listener both makes the ID and may hand back a listener.
                         // A null listener leaves the session unregistered, and OnPipeEventReceived
                         // then drops its later events.
-                        msg.SessionId = _newSessionListener.CreateNewSessionId(hwnd, out newSessionListenerA);
-                        if (newSessionListenerA != null)
+                        msg.SessionId = _newSessionListener.CreateNewSessionId(hwnd, out sessionListener);
+                        if (sessionListener != null)
                         {
                             // Registering before the answer goes out means the listener is in the
                             // dictionary before the follow-up "SessionCreated" event reaches
                             // OnPipeEventReceived.
-                            AddSessionListener(msg.SessionId, newSessionListenerA);
+                            AddSessionListener(msg.SessionId, sessionListener);
                         }
                         encodedParamMap.Add("ID", msg.SessionId.EncodeForXml());
 
@@ -993,13 +993,13 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation
                 {
                     // Backend session has nothing to do with the host session because
                     // in principle we can have LCMA if the connection settings are right
-                    ISessionListener newSessionListenerW;
+                    ISessionListener sessionListener;
                     // A waiting session ID is made on every "NewBackendSessionReceived", whatever
                     // ID the event had. The event then reaches its listener under this new ID.
-                    msg.SessionId = _newSessionListener.CreateNewWaitingSessionId(out newSessionListenerW);
-                    if (newSessionListenerW != null)
+                    msg.SessionId = _newSessionListener.CreateNewWaitingSessionId(out sessionListener);
+                    if (sessionListener != null)
                     {
-                        AddSessionListener(msg.SessionId, newSessionListenerW);
+                        AddSessionListener(msg.SessionId, sessionListener);
                     }
                 }
                 else if (eventName == "InvokeLSAPI")
