@@ -45,7 +45,7 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation.WellavexPipes
             // state set.
             if ( protInfo.PipeProtocolVersion >= (int)WellavexEnvironment.WellavexProtocolVersion.Xapp_State && protInfo.PipeProductVersion >= (int)WellavexEnvironment.WellavexProductVersion.SAPGUIPROD_810 )
             {
-                if ( wellaVexUrl.XappState.IsSet() == true )
+                if ( wellaVexUrl.XappState.IsSet() )
                 {
                     strXml += "\t   <WELLAVEX:param name=\"xappState\">";
                     strXml += Utils.EncodingTools.EncodeForXml(wellaVexUrl.XappState);
