@@ -208,16 +208,16 @@ namespace com.sap.nw.nwbc.wellavex_com.implementation.WellavexPipes
         commandText += EncodingTools.EncodeForXml(rtlMode);
         commandText += "</WELLAVEX:param>\n";
 
-        if (protInfo.PipeProtocolVersion >= 24 
-            && protInfo.PipeProductVersion >= 760
+        if (protInfo.PipeProtocolVersion >= (int)WellavexEnvironment.WellavexProtocolVersion.BrandingImageSupport
+            && protInfo.PipeProductVersion >= (int)WellavexEnvironment.WellavexProductVersion.SAPGUIPROD_7100_BRANDING_IMAGE
             && guiLayout.KeepGuiTheme != TriStateMode.On) {
           commandText += "\t   <WELLAVEX:param name=\"brandingImageFilePath\">";
           commandText += EncodingTools.EncodeForXml(acc.BrandingImageFileLocation);
           commandText += "</WELLAVEX:param>\n";
         }
 
-        if (protInfo.PipeProtocolVersion >= 30
-          && protInfo.PipeProductVersion >= 810
+        if (protInfo.PipeProtocolVersion >= (int)WellavexEnvironment.WellavexProtocolVersion.CustomTheme
+          && protInfo.PipeProductVersion >= (int)WellavexEnvironment.WellavexProductVersion.SAPGUIPROD_810
           && guiLayout.KeepGuiTheme != TriStateMode.On) {
           commandText += "\t   <WELLAVEX:param name=\"customThemeFilePath\">";
           commandText += EncodingTools.EncodeForXml(acc.CustomThemeFileLocation);
